@@ -1,4 +1,3 @@
-using DesignData.SDS2.Model.Data;
 using System.Text.Json.Serialization;
 
 namespace sds2_mcp;

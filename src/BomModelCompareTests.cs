@@ -40,10 +40,10 @@ internal static class BomModelCompareTests
         int unitQuantity, int totalQuantity, bool isHidden = false, string majorMark = "", string surfaceFinish = "", string advanceMill = "")
     {
         return new BillOfMaterialLineRow(
-            Detail: "Detail", Sheet: 0, DrawingName: "TESTDWG",
-            MajorMark: majorMark, MinorMark: minorMark, Description: description, Grade: grade,
+            Table: "Detail", Index: 0, DrawingName: "TESTDWG",
+            Piecemark: majorMark, MinorMark: minorMark, Description: description, Grade: grade,
             Length: length, UnitQuantity: unitQuantity, TotalQuantity: totalQuantity, UnitWeight: 1, TotalWeight: totalQuantity,
-            GroupMark: "", DetailQuantity: "", TransferCode: "", IsLineHidden: isHidden,
+            Revision: "", LineNumber: "", Remarks: "", IsLineHidden: isHidden,
             SurfaceFinish: surfaceFinish, AdvanceMill: advanceMill);
     }
 

@@ -232,7 +232,7 @@ internal sealed partial class SDS2ToolsImpl
             cl.SourceReference,
             WeightPerUnitFoot: null,
             StructuralProperties: null,
-            Number: FiniteOrNull(cl.Number),
+            ClevisNumber: FiniteOrNull(cl.Number),
             Weight: FiniteOrNull(cl.Weight),
             MaxTapDiameter: FiniteOrNull(cl.MaxTapDiameter),
             MaxPinDiameter: FiniteOrNull(cl.MaxPinDiameter),
@@ -263,7 +263,7 @@ internal sealed partial class SDS2ToolsImpl
     /// model material, so a single pair can add several entries. Checks run independently; none
     /// returns early.
     /// </summary>
-    private static void BuildMaterialDifference(BillOfMaterialLineRow bomLine, SDS2ToolsImpl.ModelMaterialForCompare modelMaterial, bool isRenamedPair, ref SDS2ToolsImpl.BomCompareState state)
+    private static void CompareMatchedPair(BillOfMaterialLineRow bomLine, SDS2ToolsImpl.ModelMaterialForCompare modelMaterial, bool isRenamedPair, ref SDS2ToolsImpl.BomCompareState state)
     {
         // A renamed pair is reported as a piecemark mismatch and still goes through every field
         // check below, so it can also produce quantity, grade or other entries.
@@ -354,13 +354,13 @@ internal sealed partial class SDS2ToolsImpl
                 bomLine.MinorMark, bomLine.Description, bomLine.Grade, bomLine.Length, bomLine.UnitQuantity, bomLine.TotalQuantity, bomLine.UnitWeight, bomLine.IsLineHidden,
                 modelMaterial.Piecemark, modelMaterial.Description, modelMaterial.Grade, modelMaterial.Length, modelMaterial.Quantity, modelMaterial.Weight,
                 $"BOM AdvanceMill '{bomLine.AdvanceMill}' != model ABM_ID '{modelMaterial.AdvanceMillId}'.",
-                MatchedAdvanceMill: bomLine.AdvanceMill, ModelAdvanceMillId: modelMaterial.AdvanceMillId));
+                BomAdvanceMill: bomLine.AdvanceMill, ModelAdvanceMill: modelMaterial.AdvanceMillId));
         }
     }
 
     /// <summary>
     /// Counts over every difference collected in state so far, not just those from the last
-    /// BuildMaterialDifference call.
+    /// CompareMatchedPair call.
     /// </summary>
     private static int CountDifferences(BomModelDifferenceType type, ref SDS2ToolsImpl.BomCompareState state) => state.differences.Count(d => d.DifferenceType == type);
 
@@ -370,7 +370,7 @@ internal sealed partial class SDS2ToolsImpl
     /// whose handle has no Guid leave gaps. Example: if material 1 of three has no Guid, the list
     /// holds indices 0 and 2.
     /// </summary>
-    private static List<(Guid Guid, int Idx)> GetOrBuildMatCache(int mn, ref SDS2ToolsImpl.MemberCacheState cache)
+    private static List<(Guid Guid, int Idx)> GetMemberMaterialIds(int mn, ref SDS2ToolsImpl.MemberCacheState cache)
     {
         // A cached empty list is returned as-is, so a missing member is looked up only once per
         // cache. Nothing here removes entries, so later model changes are not reflected until a
@@ -398,10 +398,10 @@ internal sealed partial class SDS2ToolsImpl
     }
 
     /// <summary>
-    /// Same scheme as GetOrBuildMatCache for bolts: Idx is the position in member.GetBolts(), bolts
+    /// Same scheme as GetMemberMaterialIds for bolts: Idx is the position in member.GetBolts(), bolts
     /// without a Guid are skipped, and a missing member caches an empty list.
     /// </summary>
-    private static List<(Guid Guid, int Idx)> GetOrBuildMemberBoltList(int mn, ref SDS2ToolsImpl.MemberCacheState cache)
+    private static List<(Guid Guid, int Idx)> GetMemberBoltIds(int mn, ref SDS2ToolsImpl.MemberCacheState cache)
     {
         if (cache.memberBoltCache.TryGetValue(mn, out var cached))
             return cached;
@@ -423,10 +423,10 @@ internal sealed partial class SDS2ToolsImpl
     }
 
     /// <summary>
-    /// Same scheme as GetOrBuildMatCache for welds: Idx is the position in member.GetWelds(), welds
+    /// Same scheme as GetMemberMaterialIds for welds: Idx is the position in member.GetWelds(), welds
     /// without a Guid are skipped, and a missing member caches an empty list.
     /// </summary>
-    private static List<(Guid Guid, int Idx)> GetOrBuildMemberWeldList(int mn, ref SDS2ToolsImpl.MemberCacheState cache)
+    private static List<(Guid Guid, int Idx)> GetMemberWeldIds(int mn, ref SDS2ToolsImpl.MemberCacheState cache)
     {
         if (cache.memberWeldCache.TryGetValue(mn, out var cached))
             return cached;
@@ -445,6 +445,47 @@ internal sealed partial class SDS2ToolsImpl
         }
 
         return cache.memberWeldCache[mn] = built;
+    }
+
+    /// <summary>
+    /// One model-side material of a member, aggregated by piecemark, as the bill of material
+    /// comparison pairs it with bill lines.
+    /// </summary>
+    internal sealed record ModelMaterialForCompare(
+        string Piecemark,
+        string Description,
+        string Grade,
+        int Quantity,
+        double Weight,
+        double? Length,
+        string SurfaceFinish,
+        string AdvanceMillId,
+        bool SurfaceFinishAddToBOM);
+
+    /// <summary>
+    /// The differences collected while comparing one drawing's bill with the model, and the
+    /// comparison settings, handed by reference to each pair's check.
+    /// </summary>
+    internal struct BomCompareState
+    {
+        internal List<BomModelDifference> differences;
+        internal double lengthTolerance;
+        internal bool compareWeights;
+    }
+
+    /// <summary>
+    /// Per-member lists of (Guid, index) for materials, bolts and welds, keyed by member number,
+    /// so each member is read once while created items are matched to their persistent ones.
+    /// </summary>
+    internal struct MemberCacheState
+    {
+        internal Dictionary<int, List<(Guid Guid, int Idx)>> memberMatCache = new();
+        internal Dictionary<int, List<(Guid Guid, int Idx)>> memberBoltCache = new();
+        internal Dictionary<int, List<(Guid Guid, int Idx)>> memberWeldCache = new();
+
+        public MemberCacheState()
+        {
+        }
     }
 
     /// <summary>

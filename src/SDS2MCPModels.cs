@@ -1,8 +1,6 @@
 using DesignData.SDS2.Detail;
 using DesignData.SDS2.Exceptions;
-using DesignData.SDS2.Linker;
 using DesignData.SDS2.Model;
-using DesignData.SDS2.Model.Element;
 using DesignData.SDS2.Primitives;
 using Model = DesignData.SDS2.Model;
 using System.Collections.Concurrent;

@@ -11,7 +11,6 @@ using System.Runtime.Versioning;
 using DesignData.SDS2.Database;
 using DesignData.SDS2.Detail;
 using DesignData.SDS2.Exceptions;
-using DesignData.SDS2.Linker;
 using DesignData.SDS2.Model;
 using DesignData.SDS2.Primitives;
 using DesignData.SDS2.Python;

@@ -2,16 +2,7 @@ using FloatMathUtils;
 using GeometryUtils;
 
 using DesignData.SDS2.Database;
-using DesignData.SDS2.Linker;
 using DesignData.SDS2.Model;
-using DesignData.SDS2.Model.Collections;
-using DesignData.SDS2.Model.DataBase;
-using DesignData.SDS2.Model.Geometry;
-using DesignData.SDS2.Model.Sections;
-using DesignData.SDS2.Model.Shapes;
-using DesignData.SDS2.Model.MaterialDefinition;
-using DesignData.SDS2.Model.Settings;
-using DesignData.SDS2.Model.UnitDefinition;
 using DesignData.SDS2.Python;
 using DesignData.SDS2.Setup;
 using Microsoft.AspNetCore.Http;

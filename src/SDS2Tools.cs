@@ -978,9 +978,10 @@ internal sealed class SDS2Tools
             }
 
             // The method is passed with a null target, which fits because every scanned method is
-            // static.
-            yield return McpServerTool.Create(method, null, new McpServerToolCreateOptions
+            // static. The tool is named after its method, the name the descriptions use.
+            yield return McpServerTool.Create(method, (object?)null, new McpServerToolCreateOptions
             {
+                Name = method.Name,
                 Description = description,
                 ReadOnly = attributes.ReadOnly,
                 Destructive = attributes.Destructive,

@@ -23,10 +23,9 @@ public static async Task<string> GetMemberIdsInElevationRange(
         var memberIdsInRange = new List<int>();
         
         using (var readOnlyTransactionForTable =
-            new ReadOnlyTransaction(currentJob, refreshDatabase: false))
+            new ReadOnlyTransaction(currentJob, writeExceptions: false))
         {
-            // Refreshes only the member table, since the transaction was opened with
-            // refreshDatabase false.
+            // Refreshes only the member table before the members are read.
             readOnlyTransactionForTable.RefreshTable(Table.Member);
             
             foreach (var memberHandle in currentJob.Members)

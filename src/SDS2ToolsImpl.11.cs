@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ModelContextProtocol.Server;
 using DesignData.SDS2.Database;
-using DesignData.SDS2.Linker;
 using DesignData.SDS2.Model;
 
 namespace sds2_mcp
@@ -37,7 +36,7 @@ namespace sds2_mcp
                 {
                     // Refresh the member table inside the transaction so the scan sees current
                     // members.
-                    txn.RefreshTable(Table.MEMBER);
+                    txn.RefreshTable(Table.Member);
 
                     foreach (var mh in currentJob.Members)
                     {
@@ -77,9 +76,9 @@ namespace sds2_mcp
                 }
 
                 var resourceUri = StoreResource(
-                    resourceType: "member-id-list",
-                    content: results,
-                    count: results.Count,
+                    kind: "member-id-list",
+                    payload: results,
+                    itemCount: results.Count,
                     metadata: new Dictionary<string, object>
                     {
                         ["MinX"] = minX,

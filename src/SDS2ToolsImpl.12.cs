@@ -71,7 +71,7 @@ internal sealed partial class SDS2ToolsImpl
             // Members are read inside a read-only transaction after a table refresh, so
             // MemberBrief.Get sees current data for the whole loop.
             using var rtran = new ReadOnlyTransaction(currentJob, false);
-            rtran.RefreshTable(Table.Members);
+            rtran.RefreshTable(Table.Member);
 
             foreach (var mHandle in currentJob!.Members)
             {
@@ -267,7 +267,7 @@ internal sealed partial class SDS2ToolsImpl
             }
 
             using (var roTransaction = new ReadOnlyTransaction(currentJob!, false)) {
-                roTransaction.RefreshTable(Table.Members);
+                roTransaction.RefreshTable(Table.Member);
 
                 // Evaluate the expression
                 Type? type;

@@ -278,13 +278,13 @@ internal sealed partial class SDS2ToolsImpl
         {
             RequireCurrentJob();
             List<ShapeListEntry> allEntries = GatherShapeListEntries();
-            List<ShapeListEntry> filteredEntries = family == ShapeFamily.All
+            List<ShapeListEntry> filteredEntries = family == ShapeFamily.None
                 ? allEntries
                 : allEntries.Where(entry => entry.Family == family).ToList();
 
             // Metadata is always non-null; it carries Family only when a specific family was
             // requested.
-            Dictionary<string, object?>? metadata = family != ShapeFamily.All
+            Dictionary<string, object?>? metadata = family != ShapeFamily.None
                 ? new Dictionary<string, object?> { ["Family"] = family.ToString() }
                 : new Dictionary<string, object?>();
             // The full filtered list is always stored, even when the preview is empty; the caller
@@ -368,7 +368,7 @@ internal sealed partial class SDS2ToolsImpl
     /// </summary>
     private static SteelGradeList GetSteelGradesForFamily(ShapeFamily family)
     {
-        Job job = Job.Get();
+        DesignData.SDS2.Setup.Job job = DesignData.SDS2.Setup.Job.Get();
         return family switch
         {
             ShapeFamily.WideFlange => job.RolledSectionSteelGrades,

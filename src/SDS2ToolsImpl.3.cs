@@ -1,6 +1,5 @@
 using DesignData.SDS2.Database;
 using DesignData.SDS2.Exceptions;
-using DesignData.SDS2.Linker;
 using DesignData.SDS2.Model;
 using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
@@ -320,19 +319,19 @@ internal sealed partial class SDS2ToolsImpl
             }
 
             return new GroupMemberData(
-                GroupDescription: groupMember.Description,
-                GroupGuid: groupMember.Guid?.ToString(),
-                GroupIsGalvanized: groupMember.IsGalvanized,
-                GroupIsMainViewLockedToMainMember: groupMember.IsMainViewLockedToMainMember,
-                GroupIsMarkedForDetailing: groupMember.IsMarkedForDetailing,
-                GroupMainMemberHandle: groupMember.MainMemberHandle.Index,
-                GroupPiecemark: groupMember.Piecemark,
-                GroupPiecemarkMemberHandle: groupMember.PiecemarkMemberHandle.Index,
-                GroupShouldMaterialMarksBeOnDetail: groupMember.ShouldMaterialMarksBeOnDetail,
-                GroupShouldOrganizeBOMBySubmember: groupMember.ShouldOrganizeBOMBySubmember,
-                GroupShouldSectionSizesBeOnDetail: groupMember.ShouldSectionSizesBeOnDetail,
-                GroupShouldSubmemberMarksBeOnDetail: groupMember.ShouldSubmemberMarksBeOnDetail,
-                GroupSubmembersMemberNumbers: submemberNumbers
+                Description: groupMember.Description,
+                Guid: groupMember.Guid?.ToString(),
+                IsGalvanized: groupMember.IsGalvanized,
+                IsMainViewLockedToMainMember: groupMember.IsMainViewLockedToMainMember,
+                IsMarkedForDetailing: groupMember.IsMarkedForDetailing,
+                MainMemberNumber: groupMember.MainMemberHandle.Index,
+                Piecemark: groupMember.Piecemark,
+                PiecemarkMemberNumber: groupMember.PiecemarkMemberHandle.Index,
+                ShouldMaterialMarksBeOnDetail: groupMember.ShouldMaterialMarksBeOnDetail,
+                ShouldOrganizeBOMBySubmember: groupMember.ShouldOrganizeBOMBySubmember,
+                ShouldSectionSizesBeOnDetail: groupMember.ShouldSectionSizesBeOnDetail,
+                ShouldSubmemberMarksBeOnDetail: groupMember.ShouldSubmemberMarksBeOnDetail,
+                SubmemberNumbers: submemberNumbers
             );
         });
     }
@@ -568,18 +567,6 @@ internal sealed partial class SDS2ToolsImpl
             },
             TryParseWeldWireHandle,
             (selected, invalid) => new SelectWeldsResult(selected, invalid));
-    }
-
-    private static bool TryParseWeldWireHandle(JsonElement item, out WeldHandle? handle)
-    {
-        handle = null;
-        if (item.TryGetProperty("member", out var memberProp) && memberProp.TryGetInt32(out var memberNumber)
-            && item.TryGetProperty("index", out var idxProp) && idxProp.TryGetInt32(out var weldIndex))
-        {
-            handle = new WeldHandle(memberNumber, weldIndex);
-            return true;
-        }
-        return false;
     }
 
     /// <summary>

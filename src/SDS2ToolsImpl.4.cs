@@ -352,7 +352,7 @@ internal sealed partial class SDS2ToolsImpl
 
         // The read-only transaction spans both validation and row evaluation, so all rows are read
         // within one transaction. The Material table is refreshed before any material is read.
-        using var tx = new ReadOnlyTransaction(currentJob!, WarmCache: false);
+        using var tx = new ReadOnlyTransaction(currentJob!, writeExceptions: false);
         tx.RefreshTable(TableName.Material);
 
         // Validate columns using a sample material before evaluating per item errors.
@@ -546,7 +546,7 @@ internal sealed partial class SDS2ToolsImpl
             List<MaterialHandle> handlesArr;
             // The resource checks run inside the transaction. A thrown exception still disposes it
             // through the using block.
-            using (var tx = new ReadOnlyTransaction(currentJob!, WarmCache: false))
+            using (var tx = new ReadOnlyTransaction(currentJob!, writeExceptions: false))
             {
                 tx.RefreshTable(TableName.Material);
 
@@ -603,7 +603,7 @@ internal sealed partial class SDS2ToolsImpl
             // sum of the 3-decimal weights produced by the GetMaterialWeight() schedule column.
             double totalWeight = 0;
 
-            using (var tx = new ReadOnlyTransaction(currentJob!, WarmCache: false))
+            using (var tx = new ReadOnlyTransaction(currentJob!, writeExceptions: false))
             {
                 tx.RefreshTable(TableName.Material);
 
@@ -668,7 +668,15 @@ internal sealed partial class SDS2ToolsImpl
 
     private static List<MaterialHandle> GetMaterialHandleListFromResource(string materialHandlesResource)
         => GetHandleListFromResource(materialHandlesResource, "material-handle-list",
-            (JsonElement item, out MaterialHandle? h) => TryParseMaterialHandle(item, out h));
+            (JsonElement item, out MaterialHandle? h) => TryParseMaterialWireHandle(item, out h));
+
+    private static List<BoltHandle> GetBoltHandleListFromResource(string boltHandlesResource)
+        => GetHandleListFromResource(boltHandlesResource, "bolt-handle-list",
+            (JsonElement item, out BoltHandle? h) => TryParseBoltWireHandle(item, out h));
+
+    private static List<WeldHandle> GetWeldHandleListFromResource(string weldHandlesResource)
+        => GetHandleListFromResource(weldHandlesResource, "weld-handle-list",
+            (JsonElement item, out WeldHandle? h) => TryParseWeldWireHandle(item, out h));
 
     [McpServerTool(Name = "StoreMaterialHandles"), Description("Creates a material-handle-list resource from given handles (without adding them to the selection)")]
     public static async Task<MaterialHandleResource> StoreMaterialHandles(

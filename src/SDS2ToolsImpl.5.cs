@@ -15,12 +15,10 @@ using ModelContextProtocol.Server;
 using DesignData.SDS2.Database;
 using DesignData.SDS2.Detail;
 using DesignData.SDS2.Exceptions;
-using DesignData.SDS2.Linker;
 using DesignData.SDS2.Model;
 using DesignData.SDS2.Python;
 using DesignData.SDS2.Primitives;
 using DesignData.SDS2.Setup;
-using static DesignData.SDS2.Model.General;
 
 namespace sds2_mcp;
 

@@ -1,6 +1,5 @@
 using DesignData.SDS2.Database;
 using DesignData.SDS2.Detail;
-using DesignData.SDS2.Linker;
 using DesignData.SDS2.Model;
 using DesignData.SDS2.Setup;
 using ModelContextProtocol;
@@ -82,7 +81,7 @@ internal sealed partial class SDS2ToolsImpl
         Hole? sampleHole = null;
         if (sampleHoleHandle is not null)
         {
-            var sampleMh = new MaterialHandle(
+            var sampleMh = new DesignData.SDS2.Database.MaterialHandle(
                 new MemberHandle(sampleHoleHandle.MemberNumber),
                 sampleHoleHandle.MaterialIndex);
             var sampleHoleHandleData = new DesignData.SDS2.Database.HoleHandle(sampleMh, sampleHoleHandle.HoleIndex);
@@ -127,7 +126,7 @@ internal sealed partial class SDS2ToolsImpl
                     $"Hole index {h.HoleIndex} out of range for material {h.MaterialIndex} on member {h.MemberNumber}");
             }
 
-            var holeHandleCore = new MaterialHandle(memberHandle, h.MaterialIndex);
+            var holeHandleCore = new DesignData.SDS2.Database.MaterialHandle(memberHandle, h.MaterialIndex);
             var holeHandle = new DesignData.SDS2.Database.HoleHandle(holeHandleCore, h.HoleIndex);
             var holeObj = Hole.Get(holeHandle);
             if (holeObj is null)
@@ -301,7 +300,7 @@ internal sealed partial class SDS2ToolsImpl
             for (int mi = 0; mi < mats.Count; mi++)
             {
                 var mat = mats[mi]!;
-                var materialHandle = new MaterialHandle(memberHandle, mi);
+                var materialHandle = new DesignData.SDS2.Database.MaterialHandle(memberHandle, mi);
 
                 // A set is used because many holes share one group. Without it the same group
                 // handle would be listed once per hole.
@@ -445,7 +444,7 @@ internal sealed partial class SDS2ToolsImpl
             if (sampleGroupHandle is not null)
             {
                 var msh = new MemberHandle(sampleGroupHandle.MemberNumber);
-                var mssh = new MaterialHandle(msh, sampleGroupHandle.MaterialIndex);
+                var mssh = new DesignData.SDS2.Database.MaterialHandle(msh, sampleGroupHandle.MaterialIndex);
                 sampleGroup = HoleGroup.Get(new DesignData.SDS2.Database.HoleGroupHandle(mssh, sampleGroupHandle.HoleGroupIndex));
             }
 
@@ -470,7 +469,7 @@ internal sealed partial class SDS2ToolsImpl
                 // it. A group that exists but has no holes is reported as not found, even when
                 // HoleGroup.Get could load it.
                 var groupIndexes = new HashSet<int>();
-                var matHandle = new MaterialHandle(memberHandle, gh.MaterialIndex);
+                var matHandle = new DesignData.SDS2.Database.MaterialHandle(memberHandle, gh.MaterialIndex);
                 for (int hi = 0; hi < mat.Holes.Count; hi++)
                 {
                     var hole = Hole.Get(new DesignData.SDS2.Database.HoleHandle(matHandle, hi));
@@ -570,7 +569,7 @@ internal sealed partial class SDS2ToolsImpl
     }
     private static List<HoleHandle> GetHoleHandleListFromResource(string holeHandlesResource)
     {
-        return GetHandleListFromResource(holeHandlesResource, "hole-handle-list", HoleHandle.TryParse);
+        return GetHandleListFromResource<HoleHandle>(holeHandlesResource, "hole-handle-list", TryParseHoleWireHandle);
     }
 
     private static TableWithDrawings ParseTableWithDrawings(string tableName)
@@ -594,13 +593,13 @@ internal sealed partial class SDS2ToolsImpl
     /// A null sheet type means no filter, so this allows erection drawings.
     /// </summary>
     private static bool SheetTypeAllowsErectionDrawings(TableWithDrawings? sheetType)
-        => !sheetType.HasValue || sheetType.Value == TableWithDrawings.Member || sheetType.Value == TableWithDrawings.Assembly;
+        => !sheetType.HasValue || sheetType.Value == TableWithDrawings.ErectionView || sheetType.Value == TableWithDrawings.ErectionSheet;
 
     /// <summary>
     /// A null sheet type means no filter, so this allows detail drawings.
     /// </summary>
     private static bool SheetTypeAllowsDetailDrawings(TableWithDrawings? sheetType)
-        => !sheetType.HasValue || sheetType.Value == TableWithDrawings.Single || sheetType.Value == TableWithDrawings.Multi;
+        => !sheetType.HasValue || sheetType.Value == TableWithDrawings.Detail || sheetType.Value == TableWithDrawings.DetailSheet;
 
     private static DrawingHandleResource BuildDrawingHandleListResource(IReadOnlyList<DrawingHandle> drawingHandles, int previewCount, Dictionary<string, object?> metadata)
     {
@@ -630,7 +629,7 @@ internal sealed partial class SDS2ToolsImpl
             if (member is null || string.IsNullOrEmpty(member.Piecemark))
                 continue;
 
-            var drawings = Drawing.Find(PiecemarkType.Member, member.Piecemark);
+            var drawings = Drawing.Find(PiecemarkType.Major, member.Piecemark);
             foreach (var drawing in drawings)
             {
                 // When a sheet type is given, only drawings of exactly that type are kept. A null
@@ -645,5 +644,254 @@ internal sealed partial class SDS2ToolsImpl
         }
 
         return drawingHandles;
+    }
+
+    /// <summary>
+    /// Adds a drawing's handle unless the sheet type filter excludes it or it is already listed.
+    /// </summary>
+    private static void AddDrawingHandle(List<DrawingHandle> drawingHandles, Drawing drawing, TableWithDrawings? sheetType)
+    {
+        if (sheetType.HasValue && drawing.DrawingType != sheetType.Value)
+            return;
+        var handle = new DrawingHandle(drawing.DrawingType.ToString(), drawing.Handle.Index);
+        if (!drawingHandles.Contains(handle))
+            drawingHandles.Add(handle);
+    }
+
+    /// <summary>
+    /// Appends every erection view that shows one of the members, followed by the erection sheet
+    /// the view is placed on. Erection drawings are found by the members drawn on them, not by
+    /// piecemark.
+    /// </summary>
+    private static void AppendErectionDrawings(List<DrawingHandle> drawingHandles, IEnumerable<int> memberNumbers, TableWithDrawings? sheetType)
+    {
+        var members = memberNumbers.ToHashSet();
+        foreach (var viewHandle in currentJob!.GetDrawingHandles(TableWithDrawings.ErectionView))
+        {
+            var view = Drawing.Get(viewHandle);
+            if (view is null || !view.Members.Any(m => members.Contains(m.Index)))
+                continue;
+            AddDrawingHandle(drawingHandles, view, sheetType);
+            var sheet = Drawing.Get(TableWithDrawings.ErectionSheet, view.Status.Sheet);
+            if (sheet is not null)
+                AddDrawingHandle(drawingHandles, sheet, sheetType);
+        }
+    }
+
+    public static async Task<DrawingHandleResource> StoreDrawingHandles(IReadOnlyList<DrawingHandle> drawingHandles, int previewCount)
+    {
+        // The handles are stored as given; a bad table name or index only surfaces when a later
+        // tool resolves them.
+        return await EnqueueOnMainThread(() =>
+            BuildDrawingHandleListResource(drawingHandles, previewCount, new Dictionary<string, object?>()));
+    }
+
+    public static async Task<DrawingHandleResource> GetDrawingHandlesFromMembers(
+        string memberNumbersResource, TableWithDrawings? sheetType, int previewCount, bool includeErectionDrawings)
+    {
+        return await EnqueueOnMainThread(() =>
+        {
+            RequireCurrentJob();
+            using var tx = new ReadOnlyTransaction(currentJob!, false);
+            tx.RefreshTable(Table.Member);
+
+            var memberNumbers = GetMemberListFromResource(memberNumbersResource);
+            var drawingHandles = GatherDrawingHandlesFromMembers(memberNumbers, sheetType);
+            if (includeErectionDrawings && SheetTypeAllowsErectionDrawings(sheetType))
+            {
+                AppendErectionDrawings(drawingHandles,
+                    memberNumbers.Count > 0 ? memberNumbers : currentJob!.Members.Select(h => h.Index), sheetType);
+            }
+
+            return BuildDrawingHandleListResource(drawingHandles, previewCount,
+                new Dictionary<string, object?> { ["InputResourceUri"] = memberNumbersResource });
+        });
+    }
+
+    public static async Task<DrawingHandleResource> GetDrawingHandlesFromPiecemarks(
+        List<string> piecemarks, PiecemarkType piecemarkType, TableWithDrawings? sheetType, int previewCount,
+        bool includeErectionDrawings, bool includeParentDetailSheets)
+    {
+        return await EnqueueOnMainThread(() =>
+        {
+            RequireCurrentJob();
+            using var tx = new ReadOnlyTransaction(currentJob!, false);
+            tx.RefreshTable(Table.Member);
+
+            var drawingHandles = new List<DrawingHandle>();
+            foreach (var piecemark in piecemarks)
+            {
+                foreach (var drawing in Drawing.Find(piecemarkType, piecemark))
+                    AddDrawingHandle(drawingHandles, drawing, sheetType);
+            }
+
+            if (piecemarkType == PiecemarkType.Major && includeErectionDrawings && SheetTypeAllowsErectionDrawings(sheetType))
+            {
+                var memberNumbers = currentJob!.Members
+                    .Where(h => Member.Get(h) is Member m && piecemarks.Contains(m.Piecemark))
+                    .Select(h => h.Index);
+                AppendErectionDrawings(drawingHandles, memberNumbers, sheetType);
+            }
+
+            // A minor mark's own linkage misses the Detail of its parent member, which only lists
+            // the mark as a bill line; that Detail and the DetailSheet it is placed on are added.
+            if (piecemarkType == PiecemarkType.Minor && includeParentDetailSheets && SheetTypeAllowsDetailDrawings(sheetType))
+            {
+                foreach (var detailHandle in currentJob!.GetDrawingHandles(TableWithDrawings.Detail))
+                {
+                    var detail = Drawing.Get(detailHandle);
+                    if (detail is null || !detail.BillOfMaterial.GetLines().Any(l => piecemarks.Contains(l.MinorMark)))
+                        continue;
+                    AddDrawingHandle(drawingHandles, detail, sheetType);
+                    var sheet = Drawing.Get(TableWithDrawings.DetailSheet, detail.Status.Sheet);
+                    if (sheet is not null)
+                        AddDrawingHandle(drawingHandles, sheet, sheetType);
+                }
+            }
+
+            return BuildDrawingHandleListResource(drawingHandles, previewCount, new Dictionary<string, object?>
+            {
+                ["Piecemarks"] = piecemarks,
+                ["PiecemarkType"] = piecemarkType.ToString()
+            });
+        });
+    }
+
+    public static async Task<DrawingHandleResource> GetDrawingHandlesBySheetType(TableWithDrawings sheetType, int previewCount)
+    {
+        return await EnqueueOnMainThread(() =>
+        {
+            RequireCurrentJob();
+            var drawingHandles = currentJob!.GetDrawingHandles(sheetType)
+                .Select(h => new DrawingHandle(h.Table.ToString(), h.Index))
+                .ToList();
+            return BuildDrawingHandleListResource(drawingHandles, previewCount,
+                new Dictionary<string, object?> { ["SheetType"] = sheetType.ToString() });
+        });
+    }
+
+    /// <summary>
+    /// Same rules as the hole check, but the root must be "Drawing" and paths are resolved against
+    /// the Drawing type.
+    /// </summary>
+    private static string? ValidateDrawingScheduleColumn(string column, object? sampleRoot = null)
+    {
+        string expression = column.Trim();
+        foreach (var prefix in _namespaceStripPrefixes)
+        {
+            if (expression.StartsWith(prefix, StringComparison.Ordinal))
+            {
+                expression = expression.Substring(prefix.Length);
+                break;
+            }
+        }
+
+        var segments = SplitExpressionPieces(expression);
+        if (segments.Count < 2)
+            return "Needs at least Drawing.Property (e.g. 'Drawing.Name')";
+        if (segments[0] != "Drawing")
+            return $"'{segments[0]}' is not a supported root type. Use 'Drawing'";
+        return ValidateScheduleColumnSegments(typeof(Drawing), sampleRoot, segments);
+    }
+
+    public static async Task<List<Dictionary<string, object?>>> GetDrawingScheduleFromDrawings(
+        string drawingHandlesResource, IReadOnlyList<string> columns)
+    {
+        return await EnqueueOnMainThread(() =>
+        {
+            RequireCurrentJob();
+            var handles = GetResourcePayload<List<DrawingHandle>>(drawingHandlesResource, "drawing-handle-list");
+            var sample = handles.Count > 0 ? Drawing.Get(ToDatabaseDrawingHandle(handles[0])) : null;
+            var badColumns = columns
+                .Select(col => new { col, detail = ValidateDrawingScheduleColumn(col, sample) })
+                .Where(x => x.detail != null)
+                .ToList();
+            if (badColumns.Count > 0)
+                throw new McpProtocolException(badColumns[0].col + ": " + badColumns[0].detail);
+
+            var result = new List<Dictionary<string, object?>>();
+            foreach (var handle in handles)
+            {
+                if (Drawing.Get(ToDatabaseDrawingHandle(handle)) is null)
+                    throw new McpProtocolException($"Drawing not found for table {handle.Table}, index {handle.Index}.");
+                var row = new Dictionary<string, object?>
+                {
+                    ["Table"] = handle.Table,
+                    ["Index"] = handle.Index
+                };
+                foreach (var col in columns)
+                {
+                    string expression = col.Trim();
+                    foreach (var prefix in _namespaceStripPrefixes)
+                    {
+                        if (expression.StartsWith(prefix, StringComparison.Ordinal))
+                        {
+                            expression = expression.Substring(prefix.Length);
+                            break;
+                        }
+                    }
+                    string path = string.Join(".", SplitExpressionPieces(expression).Skip(1));
+                    var (key, value) = Instance!.EvalScheduleColumnValue(path, $"Drawing({handle.Table},{handle.Index}).{path}");
+                    row[key] = value;
+                }
+                result.Add(row);
+            }
+            return result;
+        });
+    }
+
+    public static async Task<SheetMembersResource> GetSheetMembers(string sheetName, TableWithDrawings sheetType, int previewCount)
+    {
+        return await EnqueueOnMainThread(() =>
+        {
+            RequireCurrentJob();
+            using var tx = new ReadOnlyTransaction(currentJob!, false);
+            tx.RefreshTable(Table.Member);
+
+            var sheet = Drawing.Get(sheetType, sheetName)
+                ?? throw new McpProtocolException($"Sheet '{sheetName}' not found in {sheetType}.");
+            var piecemarks = sheet.BillOfMaterial.GetLines()
+                .Select(l => l.Piecemark)
+                .Where(p => !string.IsNullOrEmpty(p))
+                .ToHashSet(StringComparer.Ordinal);
+            var memberNumbers = currentJob!.Members
+                .Where(h => Member.Get(h) is Member m && piecemarks.Contains(m.Piecemark))
+                .Select(h => h.Index)
+                .ToList();
+
+            var resourceUri = StoreResource("member-id-list", memberNumbers, memberNumbers.Count, new Dictionary<string, object?>
+            {
+                ["SheetName"] = sheetName,
+                ["SheetType"] = sheetType.ToString()
+            });
+            var preview = memberNumbers.Take(Math.Max(previewCount, 0)).ToList();
+            return new SheetMembersResource(sheetName, sheetType.ToString(), memberNumbers.Count, preview, resourceUri);
+        });
+    }
+
+    public static async Task<BillOfMaterialLinesResult> GetBillOfMaterialLines(
+        string drawingHandlesResource, bool includeHiddenLines, bool includeSequences)
+    {
+        return await EnqueueOnMainThread(() =>
+        {
+            RequireCurrentJob();
+            var handles = GetResourcePayload<List<DrawingHandle>>(drawingHandlesResource, "drawing-handle-list");
+            var lines = new List<BillOfMaterialLineRow>();
+            var sequences = new List<BillOfMaterialSequenceRow>();
+            foreach (var handle in handles)
+            {
+                var drawing = Drawing.Get(ToDatabaseDrawingHandle(handle))
+                    ?? throw new McpProtocolException($"Drawing not found for table {handle.Table}, index {handle.Index}.");
+                lines.AddRange(drawing.BillOfMaterial.GetLines()
+                    .Where(l => includeHiddenLines || !l.IsLineHidden)
+                    .Select(l => ToBillOfMaterialLineRow(handle, drawing.Name, l)));
+                if (includeSequences)
+                {
+                    sequences.AddRange(drawing.BillOfMaterial.GetSequences()
+                        .Select(q => new BillOfMaterialSequenceRow(handle.Table, handle.Index, drawing.Name, q.Name, q.Quantity, q.AdvanceMill)));
+                }
+            }
+            return new BillOfMaterialLinesResult(lines, sequences);
+        });
     }
 }

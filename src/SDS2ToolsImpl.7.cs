@@ -34,6 +34,7 @@ internal sealed partial class SDS2ToolsImpl
         List<BillOfMaterialLineRow> bomPool = new(bomLines);
         List<ModelMaterialForCompare> modelPool = new(modelMaterials);
         int matchedPairs = 0;
+        BomCompareState state = new() { differences = diffs, lengthTolerance = lengthTolerance, compareWeights = compareWeights };
 
         // 1) Piecemark mismatches among BOM lines whose PC MARK explicitly
         // differs from the piecemark of the member the line was gathered from.
@@ -64,13 +65,9 @@ internal sealed partial class SDS2ToolsImpl
                     ModelLength: null,
                     ModelQuantity: null,
                     ModelWeight: null,
-                    Detail: $"BOM line '{l.MinorMark}' has major mark (PC MARK) '{l.Piecemark}', which does not match " +
+                    Explanation: $"BOM line '{l.MinorMark}' has major mark (PC MARK) '{l.Piecemark}', which does not match " +
                         $"the piecemark '{piecemark}' of the member this line was gathered from.",
-                    Actual: null,
-                    Expected: null,
-                    Tolerance: null,
-                    AdvanceMillGeometry: null,
-                    AssociatedMajorMark: l.Piecemark));
+                    BomMajorMark: l.Piecemark));
             }
         }
 
@@ -87,7 +84,7 @@ internal sealed partial class SDS2ToolsImpl
             int mi = modelPool.FindIndex(m => string.Equals(m.Piecemark, line.MinorMark, StringComparison.Ordinal));
             if (mi < 0) continue;
 
-            CompareMatchedPair(line, modelPool[mi], matchedByDescriptionGrade: false, lengthTolerance, compareWeights, diffs);
+            CompareMatchedPair(line, modelPool[mi], isRenamedPair: false, ref state);
             matchedPairs++;
             modelPool.RemoveAt(mi);
             bomPool.RemoveAt(bi);
@@ -105,7 +102,7 @@ internal sealed partial class SDS2ToolsImpl
                 && string.Equals(m.Grade, line.Grade, StringComparison.Ordinal));
             if (mi < 0) continue;
 
-            CompareMatchedPair(line, modelPool[mi], matchedByDescriptionGrade: true, lengthTolerance, compareWeights, diffs);
+            CompareMatchedPair(line, modelPool[mi], isRenamedPair: true, ref state);
             matchedPairs++;
             modelPool.RemoveAt(mi);
             bomPool.RemoveAt(bi);
@@ -132,12 +129,8 @@ internal sealed partial class SDS2ToolsImpl
                 ModelLength: null,
                 ModelQuantity: null,
                 ModelWeight: null,
-                Detail: $"BOM line '{line.MinorMark}' has no corresponding model material matching by piecemark, description, or grade.",
-                Actual: null,
-                Expected: null,
-                Tolerance: null,
-                AdvanceMillGeometry: null,
-                AssociatedMajorMark: null));
+                Explanation: $"BOM line '{line.MinorMark}' has no corresponding model material matching by piecemark, description, or grade.",
+                BomMajorMark: null));
         }
         foreach (ModelMaterialForCompare mat in modelPool)
         {
@@ -159,12 +152,8 @@ internal sealed partial class SDS2ToolsImpl
                 ModelLength: mat.Length,
                 ModelQuantity: mat.Quantity,
                 ModelWeight: mat.Weight,
-                Detail: $"Model material '{mat.Piecemark}' has no corresponding BOM line -- the drawing may need to be re-detailed, or the line may be hidden (rerun with includeHiddenLines=true).",
-                Actual: null,
-                Expected: null,
-                Tolerance: null,
-                AdvanceMillGeometry: null,
-                AssociatedMajorMark: null));
+                Explanation: $"Model material '{mat.Piecemark}' has no corresponding BOM line -- the drawing may need to be re-detailed, or the line may be hidden (rerun with includeHiddenLines=true).",
+                BomMajorMark: null));
         }
 
         // IsMatch is true only when no difference of any kind was recorded, including major-mark
@@ -176,7 +165,7 @@ internal sealed partial class SDS2ToolsImpl
             DrawingIndex: drawingHandle.Index,
             DrawingName: drawingName,
             IsMatch: diffs.Count == 0,
-            MatchedPairCount: matchedPairs,
+            MatchedLineCount: matchedPairs,
             PiecemarkMismatchCount: diffs.Count(d => d.DifferenceType == BomModelDifferenceType.PiecemarkMismatch),
             QuantityMismatchCount: diffs.Count(d => d.DifferenceType == BomModelDifferenceType.QuantityMismatch),
             LengthMismatchCount: diffs.Count(d => d.DifferenceType == BomModelDifferenceType.LengthMismatch),
@@ -189,8 +178,8 @@ internal sealed partial class SDS2ToolsImpl
             OnlyInBomCount: diffs.Count(d => d.DifferenceType == BomModelDifferenceType.OnlyInBOM),
             OnlyInModelCount: diffs.Count(d => d.DifferenceType == BomModelDifferenceType.OnlyInModel),
             Differences: diffs,
-            UnableToDetail: false,
-            UnableToDetailMessage: null);
+            Skipped: false,
+            SkipReason: null);
 
         return result;
     }
@@ -214,10 +203,10 @@ internal sealed partial class SDS2ToolsImpl
                 throw new McpProtocolException("lengthTolerance must be a finite non-negative number.");
             }
 
-            using ReadOnlyTransaction tr = new(currentJob!, suppressRollbackOnDispose: false);
+            using ReadOnlyTransaction tr = new(currentJob!, writeExceptions: false);
             // Refreshing the members table makes the member and material reads below reflect the
             // current job state.
-            tr.RefreshTable(Table.Members);
+            tr.RefreshTable(Table.Member);
 
             // Resolve the member list.
             List<int> memberNumbers = new();
@@ -311,9 +300,9 @@ internal sealed partial class SDS2ToolsImpl
                             Quantity: g.Count(),
                             Weight: first.Weight,
                             Length: first.ABM_Length > 0 ? first.ABM_Length : null,
-                            SurfaceFinishAbbreviation: first.SurfaceFinish?.Abbreviation ?? "",
+                            SurfaceFinish: first.SurfaceFinish?.Abbreviation ?? "",
                             AdvanceMillId: first.ABM_ID ?? "",
-                            AdvanceMillGeometry: first.SurfaceFinish?.AddToBOM ?? false);
+                            SurfaceFinishAddToBOM: first.SurfaceFinish?.AddToBOM ?? false);
                     })
                     .ToList();
 
@@ -347,6 +336,55 @@ internal sealed partial class SDS2ToolsImpl
         });
     }
 
+    /// <summary>
+    /// The result for a member that could not be compared: no drawing, no counts, and the reason.
+    /// </summary>
+    private static BomModelComparisonResult SkippedComparisonResult(int memberNumber, string? piecemark, string reason) => new(
+        MemberNumber: memberNumber,
+        Piecemark: piecemark ?? string.Empty,
+        DrawingTable: string.Empty,
+        DrawingIndex: -1,
+        DrawingName: string.Empty,
+        IsMatch: false,
+        MatchedLineCount: 0,
+        PiecemarkMismatchCount: 0,
+        QuantityMismatchCount: 0,
+        LengthMismatchCount: 0,
+        GradeMismatchCount: 0,
+        DescriptionMismatchCount: 0,
+        WeightMismatchCount: 0,
+        SurfaceFinishMismatchCount: 0,
+        AdvanceMillMismatchCount: 0,
+        MajorMarkMismatchCount: 0,
+        OnlyInBomCount: 0,
+        OnlyInModelCount: 0,
+        Differences: new List<BomModelDifference>(),
+        Skipped: true,
+        SkipReason: reason);
+
+    /// <summary>
+    /// One stored bill line of a drawing, tagged with the drawing it was read from.
+    /// </summary>
+    private static BillOfMaterialLineRow ToBillOfMaterialLineRow(DrawingHandle drawingHandle, string drawingName, BillOfMaterialLine line) => new(
+        drawingHandle.Table,
+        drawingHandle.Index,
+        drawingName,
+        line.Piecemark,
+        line.MinorMark,
+        line.Description,
+        line.Grade,
+        line.Length,
+        line.UnitQuantity,
+        line.TotalQuantity,
+        line.UnitWeight,
+        line.TotalWeight,
+        line.Revision,
+        line.LineNumber,
+        line.Remarks,
+        line.IsLineHidden,
+        line.SurfaceFinish,
+        line.AdvanceMill);
+
     public static List<string> GetSystemConnectionTypes()
     {
         // The specification base type is taken from the declared type of DesignedSpecification. If
@@ -378,9 +416,9 @@ internal sealed partial class SDS2ToolsImpl
             // entry.
             SortedSet<string> conSystems = new(StringComparer.OrdinalIgnoreCase);
             RequireCurrentJob();
-            using (ReadOnlyTransaction t = new(currentJob!, suppressRollbackOnDispose: false))
+            using (ReadOnlyTransaction t = new(currentJob!, writeExceptions: false))
             {
-                t.RefreshTable(Table.Members);
+                t.RefreshTable(Table.Member);
                 foreach (MemberHandle memberHandle in currentJob!.Members)
                 {
                     MemberBrief? memberBrief = MemberBrief.Get(memberHandle);
@@ -415,9 +453,9 @@ internal sealed partial class SDS2ToolsImpl
             if (!valid)
                 throw new McpProtocolException($"Connection type {connectionType} is not a valid SDS2 connection type. Valid types: {string.Join(", ", connectionTypesValid)}");
 
-            using (ReadOnlyTransaction t = new(currentJob!, suppressRollbackOnDispose: false))
+            using (ReadOnlyTransaction t = new(currentJob!, writeExceptions: false))
             {
-                t.RefreshTable(Table.Members);
+                t.RefreshTable(Table.Member);
 
                 foreach (MemberHandle memberHandle in currentJob!.Members)
                 {
@@ -432,7 +470,7 @@ internal sealed partial class SDS2ToolsImpl
                         ConnectionComponent conComp = connComps[i];
                         if (string.Equals(conComp.DesignedSpecification?.GetType().Name.Replace("Specification", string.Empty) ?? string.Empty,
                             connectionType, StringComparison.OrdinalIgnoreCase))
-                            handles.Add(new MemberEndHandle(memberHandle.Index, i == 0 ? MemberEnd.A : MemberEnd.B));
+                            handles.Add(new MemberEndHandle(memberHandle.Index, i == 0 ? MemberEnd.Left : MemberEnd.Right));
                     }
                 }
             }
@@ -463,7 +501,7 @@ internal sealed partial class SDS2ToolsImpl
               RequireCurrentJob();
 
               List<UDCSummary> udcs = new List<UDCSummary>();
-              using (ReadOnlyTransaction t = new(currentJob!, suppressRollbackOnDispose: false))
+              using (ReadOnlyTransaction t = new(currentJob!, writeExceptions: false))
               {
                   t.RefreshTable(Table.UserDefinedConnections);
                   UserDefinedConnectionHandleList handles = currentJob!.UserDefinedConnections;
@@ -486,7 +524,7 @@ internal sealed partial class SDS2ToolsImpl
         return await EnqueueOnMainThread(() =>
         {
             RequireCurrentJob();
-            using (ReadOnlyTransaction t = new(currentJob!, suppressRollbackOnDispose: false))
+            using (ReadOnlyTransaction t = new(currentJob!, writeExceptions: false))
             {
                 t.RefreshTable(Table.UserDefinedConnections);
                 UserDefinedConnection udc = UserDefinedConnection.Find(name) ?? throw new McpProtocolException($"User-defined connection {name} not found.");
@@ -532,7 +570,7 @@ internal sealed partial class SDS2ToolsImpl
             List<ComponentSummaryData> components = new List<ComponentSummaryData>();
             MemberHandle memberHandle = new MemberHandle(memberNumber);
             using ReadOnlyTransaction tr = new(currentJob!, false);
-            tr.RefreshTable(Table.Members);
+            tr.RefreshTable(Table.Member);
             Member? member;
             // Any exception from the lookup, including the not-found exception thrown inside, is
             // rewrapped into the same message.
@@ -545,13 +583,13 @@ internal sealed partial class SDS2ToolsImpl
                 throw new McpProtocolException($"Could not find member with id {memberNumber}.");
             }
 
-            List<Component> allComponents = member.GetComponents().ToList();
+            List<DesignData.SDS2.Model.Component> allComponents = member.GetComponents().ToList();
             // Counts only connection components. Position i in the full list and the connection
             // index therefore differ whenever other components come first.
             int connectionComponentCount = 0;  // 1st is member end A, 2nd is member end B;
             for (int i = 0; i < allComponents.Count; i++)
             {
-                Component comp = allComponents[i];
+                DesignData.SDS2.Model.Component comp = allComponents[i];
                 string type = comp.GetType().Name;
                 if (comp is ConnectionComponent conComp)
                 {
@@ -576,7 +614,7 @@ internal sealed partial class SDS2ToolsImpl
         {
             RequireCurrentJob();
             using ReadOnlyTransaction tr = new(currentJob!, false);
-            tr.RefreshTable(Table.Members);
+            tr.RefreshTable(Table.Member);
 
             MemberHandle memberHandle;
             Member? member;
@@ -605,7 +643,7 @@ internal sealed partial class SDS2ToolsImpl
             return new ConnectionComponentData(
                 ConnectionChangedMessage: string.IsNullOrEmpty(conn.ConnectionChangedMessage) ? null : conn.ConnectionChangedMessage,
                 ConnectionFailureMessage: string.IsNullOrEmpty(conn.ConnectionFailureMessage) ? null : conn.ConnectionFailureMessage,
-                EndIndex: index,
+                ComponentIndex: index,
                 DesignedConnectionType: conn.DesignedSpecification?.GetType().Name.Replace("Specification", "") ?? string.Empty,
                 InputConnectionType: conn.InputSpecification?.GetType().Name.Replace("Specification", "") ?? string.Empty,
                 MaxCompression: conn.MaxCompression,
@@ -633,7 +671,7 @@ internal sealed partial class SDS2ToolsImpl
         {
             RequireCurrentJob();
             using ReadOnlyTransaction tr = new(currentJob!, false);
-            tr.RefreshTable(Table.Members);
+            tr.RefreshTable(Table.Member);
 
             MemberHandle memberHandle = new MemberHandle(memberNumber);
             Member? member;

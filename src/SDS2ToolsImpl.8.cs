@@ -20,9 +20,7 @@ namespace sds2_mcp
             CreatedConnectionMaterial created = component.FindCreatedMaterial();
             // One cache per item kind, keyed by member index, so each member's persistent ids are
             // read once even when many created items belong to the same member.
-            Dictionary<int, List<(Guid Guid, int Id)>> materialCache = new();
-            Dictionary<int, List<(Guid Guid, int Id)>> boltCache = new();
-            Dictionary<int, List<(Guid Guid, int Id)>> weldCache = new();
+            MemberCacheState cache = new();
 
             List<MaterialHandle> materials = new();
             foreach (Material draftMaterial in created.Materials)
@@ -32,7 +30,7 @@ namespace sds2_mcp
                 // skipped.
                 if (draftMaterial.Handle.Guid is Guid guid)
                 {
-                    (Guid Guid, int Id) persistent = GetMemberMaterialIds(tableIndex, materialCache).FirstOrDefault(x => x.Guid == guid);
+                    (Guid Guid, int Id) persistent = GetMemberMaterialIds(tableIndex, ref cache).FirstOrDefault(x => x.Guid == guid);
                     // A default tuple (empty Guid, zero id) is what FirstOrDefault returns when no
                     // persistent item matches, so an item is kept only when the lookup found
                     // something; a created item with no persistent match is silently dropped.
@@ -49,7 +47,7 @@ namespace sds2_mcp
                 // materials.
                 if (draftBolt.Guid is Guid guid)
                 {
-                    (Guid Guid, int Id) persistent = GetMemberBoltIds(draftBoltIndex, boltCache).FirstOrDefault(x => x.Guid == guid);
+                    (Guid Guid, int Id) persistent = GetMemberBoltIds(draftBoltIndex, ref cache).FirstOrDefault(x => x.Guid == guid);
                     if (persistent.Guid != Guid.Empty || persistent.Id != 0)
                         bolts.Add(new BoltHandle(draftBoltIndex, persistent.Id));
                 }
@@ -61,7 +59,7 @@ namespace sds2_mcp
                 int draftWeldIndex = draftWeld.Handle.Member.Index;
                 if (draftWeld.Guid is Guid guid)
                 {
-                    (Guid Guid, int Id) persistent = GetMemberWeldIds(draftWeldIndex, weldCache).FirstOrDefault(x => x.Guid == guid);
+                    (Guid Guid, int Id) persistent = GetMemberWeldIds(draftWeldIndex, ref cache).FirstOrDefault(x => x.Guid == guid);
                     if (persistent.Guid != Guid.Empty || persistent.Id != 0)
                         welds.Add(new WeldHandle(draftWeldIndex, persistent.Id));
                 }
@@ -78,7 +76,7 @@ namespace sds2_mcp
             {
                 RequireCurrentJob();
                 using ReadOnlyTransaction context = new ReadOnlyTransaction(currentJob, false);
-                context.RefreshTable(Table.Members);
+                context.RefreshTable(Table.Member);
                 DesignData.SDS2.Database.MemberHandle memberHandle = new DesignData.SDS2.Database.MemberHandle(memberNumber);
                 Member member;
                 try
@@ -148,7 +146,7 @@ namespace sds2_mcp
                     return (Dictionary<string, string>?)null;
                     
                 using ReadOnlyTransaction context = new ReadOnlyTransaction(currentJob, false);
-                context.RefreshTable(Table.Members);
+                context.RefreshTable(Table.Member);
                 DesignData.SDS2.Database.MemberHandle memberHandle = new DesignData.SDS2.Database.MemberHandle(memberNumber);
                 Member member;
                 try
@@ -290,7 +288,7 @@ namespace sds2_mcp
         {
             RequireCurrentJob();
             using ReadOnlyTransaction context = new ReadOnlyTransaction(currentJob, false);
-            context.RefreshTable(Table.Members);
+            context.RefreshTable(Table.Member);
 
             // Validate the columns once against one sample end of each loaded type rather than per row,
             // so an invalid column fails with its reason before any row is built.
@@ -398,7 +396,7 @@ namespace sds2_mcp
             IReadOnlyList<string>? weldCols = useDefaults ? _defaultConnectionWeldColumns : weldColumns;
 
             using ReadOnlyTransaction context = new ReadOnlyTransaction(currentJob, false);
-            context.RefreshTable(Table.Members);
+            context.RefreshTable(Table.Member);
 
             int[] endsToProcess = end.HasValue ? new[] { (int)end.Value } : new[] { 0, 1 };
             // The filter compares against the designed specification's type name, so a connection

@@ -3,7 +3,6 @@ using System.IO.Pipes;
 using System.Text.Json;
 using DesignData.SDS2.Database;
 using DesignData.SDS2.Exceptions;
-using DesignData.SDS2.Linker;
 using DesignData.SDS2.Model;
 using DesignData.SDS2.Primitives;
 using DesignData.SDS2.Python;

@@ -16,7 +16,7 @@ namespace sds2_mcp;
 
 internal sealed partial class SDS2ToolsImpl
 {
-	internal static Job? currentJob;
+	internal static DesignData.SDS2.Database.Job? currentJob;
 
 	/// <summary>
 	/// This is the main-thread pump. Tasks run one at a time on the thread that calls this, which
@@ -114,7 +114,7 @@ internal sealed partial class SDS2ToolsImpl
 		// The read-only transaction and the table refresh must come before reading Members so the
 		// count reflects current job data.
 		using var transaction = new ReadOnlyTransaction(currentJob!, false);
-		transaction.RefreshTable(Table.MEMBERSECTION);
+		transaction.RefreshTable(Table.Member);
 		var list = currentJob!.Members;
 		return list.Count;
 	}
@@ -130,7 +130,7 @@ internal sealed partial class SDS2ToolsImpl
 		RequireCurrentJob();
 		using var transaction = new ReadOnlyTransaction(currentJob!, false);
 		List<int> information = [];
-		transaction.RefreshTable(Table.MEMBERSECTION);
+		transaction.RefreshTable(Table.Member);
 		foreach (MemberHandle member in currentJob!.Members)
 		{
 			information.Add(member.Index);
@@ -451,7 +451,7 @@ internal sealed partial class SDS2ToolsImpl
                                 ? materialsHg[hgIds[1]] : null;
                             if (materialHg != null)
                             {
-                                var handle = new HoleGroupHandle(materialHg.Handle, hgIds[2]);
+                                var handle = new DesignData.SDS2.Database.HoleGroupHandle(materialHg.Handle, hgIds[2]);
                                 obj = HoleGroup.Get(handle);
                             }
                             break;
@@ -495,7 +495,7 @@ internal sealed partial class SDS2ToolsImpl
                                 // A numeric identifier is treated as a drawing index; anything
                                 // else is looked up by name in the parsed table.
                                 if (int.TryParse(drawingIdentifier, out int drawingIndex))
-                                    obj = Drawing.Get(new DrawingHandle(tableWithDrawings, drawingIndex));
+                                    obj = Drawing.Get(new DesignData.SDS2.Database.DrawingHandle(tableWithDrawings, drawingIndex));
                                 else
                                     obj = Drawing.Get(tableWithDrawings, drawingIdentifier);
                             }

@@ -1,4 +1,3 @@
-using DesignData.SDS2.Linker;
 
 namespace sds2_mcp
 {
