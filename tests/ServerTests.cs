@@ -56,7 +56,7 @@ public class ServerTests(McpServerFixture server)
 
         Assert.Equal(EmbeddedDocs.GetConventionsMarkdown(), ((TextResourceContents)conventions.Contents.Single()).Text);
         Assert.Equal(EmbeddedDocs.GetUsageInstructionsMarkdown(), ((TextResourceContents)usage.Contents.Single()).Text);
-        Assert.StartsWith("# SDS2 MCP Conventions", EmbeddedDocs.GetConventionsMarkdown());
-        Assert.StartsWith("# SDS2 MCP Usage Instructions", EmbeddedDocs.GetUsageInstructionsMarkdown());
+        Assert.StartsWith("# Conventions", EmbeddedDocs.GetConventionsMarkdown());
+        Assert.StartsWith("# Usage Instructions", EmbeddedDocs.GetUsageInstructionsMarkdown());
     }
 }
