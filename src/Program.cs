@@ -24,13 +24,43 @@ namespace sds2_mcp
             var jobRepository = new Option<string>("--jobrepo") { Description = "SDS2 job repository instead of default" };
             var jobName = new Option<string>("--job") { Description = "SDS2 job name to open instead of default" };
             var dataDir = new Option<string>("--datadir") { Description = "SDS2 data directory to open instead of default" };
+            var testPrompt = new Option<bool>("--test-prompt") { Description = "Run the test REPL against the job while serving" };
+            var testCommand = new Option<string>("--test-command") { Description = "Run one test REPL command against the job, then exit" };
+            var printTools = new Option<bool>("--print-tools") { Description = "Print the tool descriptions, then exit" };
+            var printConventions = new Option<bool>("--print-conventions") { Description = "Print the conventions document, then exit" };
+            var printUsage = new Option<bool>("--print-usage") { Description = "Print the usage instructions, then exit" };
+            var selfTest = new Option<bool>("--self-test") { Description = "Run the built-in self-tests, then exit" };
             rootCommand.Add(readHandleOption);
             rootCommand.Add(writeHandleOption);
             rootCommand.Add(jobRepository);
             rootCommand.Add(jobName);
             rootCommand.Add(dataDir);
+            rootCommand.Add(testPrompt);
+            rootCommand.Add(testCommand);
+            rootCommand.Add(printTools);
+            rootCommand.Add(printConventions);
+            rootCommand.Add(printUsage);
+            rootCommand.Add(selfTest);
             rootCommand.SetAction(result =>
             {
+                if (result.GetValue(printTools))
+                    return PrintToolDescriptions();
+                if (result.GetValue(printConventions))
+                    return PrintConventions();
+                if (result.GetValue(printUsage))
+                    return PrintUsageInstructions();
+                if (result.GetValue(selfTest))
+                {
+                    // Both runners always run; the run fails if either does.
+                    int bomResult = BomModelCompareTests.RunTests();
+                    int connectionTypeResult = ConnectionTypeTests.RunTests();
+                    return bomResult != 0 ? bomResult : connectionTypeResult;
+                }
+                if (result.GetValue(testPrompt))
+                    return RunTestPrompt();
+                var command = result.GetValue(testCommand);
+                if (command != null)
+                    return RunTestCommand(command, result.GetValue(jobRepository), result.GetValue(jobName));
                 var readHandle = result.GetValue(readHandleOption);
                 var writeHandle = result.GetValue(writeHandleOption);
                 var jobName_ = result.GetValue(jobName);
@@ -38,8 +68,8 @@ namespace sds2_mcp
                 var datadir = result.GetValue(dataDir);
                 return RunServer(readHandle: readHandle, writeHandle: writeHandle, repo: repo, job: jobName_, datadir: datadir);
             });
-            // The exit code is whatever RunServer returns: 1 if startup failed, and 0 once the
-            // SDS2 processing loop quits.
+            // The exit code is whatever the chosen mode returns; for RunServer, 1 if startup failed,
+            // and 0 once the SDS2 processing loop quits.
             return rootCommand.Parse(args).Invoke();
         }
 

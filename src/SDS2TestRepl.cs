@@ -16,6 +16,13 @@ internal static class SDS2TestRepl
     private static readonly Lazy<Dictionary<string, McpServerTool>> Tools = new(() =>
         SDS2Tools.CreateAllTools().ToDictionary(t => t.ProtocolTool.Name, StringComparer.Ordinal));
 
+    /// <summary>
+    /// A tool call needs a server to belong to; this one is never run, since the REPL calls the
+    /// tools itself rather than over a transport.
+    /// </summary>
+    private static readonly Lazy<McpServer> Server = new(() =>
+        McpServer.Create(new StreamServerTransport(Stream.Null, Stream.Null), new McpServerOptions()));
+
     public static void Run()
     {
         Console.Out.WriteLine("Enter a tool name and its JSON arguments, or 'quit' to end.");
@@ -69,7 +76,7 @@ internal static class SDS2TestRepl
         try
         {
             var parameters = new CallToolRequestParams { Name = name, Arguments = arguments };
-            var request = new RequestContext<CallToolRequestParams>(null!, new JsonRpcRequest { Method = RequestMethods.ToolsCall }, parameters);
+            var request = new RequestContext<CallToolRequestParams>(Server.Value, new JsonRpcRequest { Method = RequestMethods.ToolsCall }, parameters);
             CallToolResult result = tool.InvokeAsync(request).AsTask().GetAwaiter().GetResult();
             Console.Out.WriteLine(JsonSerializer.Serialize(result, McpJsonUtilities.DefaultOptions));
         }
