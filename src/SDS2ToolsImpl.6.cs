@@ -771,22 +771,27 @@ internal sealed partial class SDS2ToolsImpl
     }
 
     /// <summary>
+    /// Strips the namespace from a drawing column. Drawing lives in the Detail namespace, which
+    /// the shared prefixes would leave in front of it, so that prefix is tried first.
+    /// </summary>
+    private static string StripDrawingColumnNamespace(string column)
+    {
+        string expression = column.Trim();
+        foreach (var prefix in _namespaceStripPrefixes.Prepend("DesignData.SDS2.Detail."))
+        {
+            if (expression.StartsWith(prefix, StringComparison.Ordinal))
+                return expression.Substring(prefix.Length);
+        }
+        return expression;
+    }
+
+    /// <summary>
     /// Same rules as the hole check, but the root must be "Drawing" and paths are resolved against
     /// the Drawing type.
     /// </summary>
     private static string? ValidateDrawingScheduleColumn(string column, object? sampleRoot = null)
     {
-        string expression = column.Trim();
-        foreach (var prefix in _namespaceStripPrefixes)
-        {
-            if (expression.StartsWith(prefix, StringComparison.Ordinal))
-            {
-                expression = expression.Substring(prefix.Length);
-                break;
-            }
-        }
-
-        var segments = SplitExpressionPieces(expression);
+        var segments = SplitExpressionPieces(StripDrawingColumnNamespace(column));
         if (segments.Count < 2)
             return "Needs at least Drawing.Property (e.g. 'Drawing.Name')";
         if (segments[0] != "Drawing")
@@ -821,16 +826,7 @@ internal sealed partial class SDS2ToolsImpl
                 };
                 foreach (var col in columns)
                 {
-                    string expression = col.Trim();
-                    foreach (var prefix in _namespaceStripPrefixes)
-                    {
-                        if (expression.StartsWith(prefix, StringComparison.Ordinal))
-                        {
-                            expression = expression.Substring(prefix.Length);
-                            break;
-                        }
-                    }
-                    string path = string.Join(".", SplitExpressionPieces(expression).Skip(1));
+                    string path = string.Join(".", SplitExpressionPieces(StripDrawingColumnNamespace(col)).Skip(1));
                     var (key, value) = Instance!.EvalScheduleColumnValue(path, $"Drawing({handle.Table},{handle.Index}).{path}");
                     row[key] = value;
                 }
@@ -850,7 +846,15 @@ internal sealed partial class SDS2ToolsImpl
 
             var sheet = Drawing.Get(sheetType, sheetName)
                 ?? throw new McpProtocolException($"Sheet '{sheetName}' not found in {sheetType}.");
-            var piecemarks = sheet.BillOfMaterial.GetLines()
+            // A DetailSheet has no bill of its own: its printed bill is that of the Details placed
+            // on it.
+            var drawings = new List<Drawing> { sheet };
+            if (sheetType == TableWithDrawings.DetailSheet)
+            {
+                drawings.AddRange(currentJob!.GetDrawingHandles(TableWithDrawings.Detail)
+                    .Select(h => Drawing.Get(h)).OfType<Drawing>().Where(d => d.Status.Sheet == sheet.Name));
+            }
+            var piecemarks = drawings.SelectMany(d => d.BillOfMaterial.GetLines())
                 .Select(l => l.Piecemark)
                 .Where(p => !string.IsNullOrEmpty(p))
                 .ToHashSet(StringComparer.Ordinal);
