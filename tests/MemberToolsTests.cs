@@ -44,7 +44,7 @@ public class MemberToolsTests(McpServerFixture server)
         job.GridLineList.Add(new GridLine { Handle = new(1), Name = "1", GridType = GridType.Curved });
         job.UserDefinedConnectionList.Add(new UserDefinedConnection
         {
-            Handle = new(0), Name = "Clip L4", Condition = new() { MemberType = new() { Name = "Beam" } },
+            Handle = new(0), Name = "Clip L4", Condition = new() { MemberType = "Beam" },
             InputSpecification = new ClipAngleSpecification { BoltDiameter = 0.75 },
         });
         McpServerFixture.Open(job);
@@ -284,6 +284,7 @@ public class MemberToolsTests(McpServerFixture server)
 
         var udc = await server.CallJsonAsync("GetUserDefinedConnection", new { name = "Clip L4" });
         Assert.Equal("Clip L4", udc.GetProperty("Name").GetString());
+        Assert.Equal("Beam", udc.GetProperty("Condition.MemberType").GetString());
         Assert.Equal("ClipAngle", udc.GetProperty("Spec.SpecificationType").GetString());
         Assert.Equal("0.75", udc.GetProperty("Spec.BoltDiameter").GetString());
         Assert.Contains("User-defined connection Clip L5 not found.", await server.CallErrorAsync("GetUserDefinedConnection", new { name = "Clip L5" }));

@@ -189,9 +189,10 @@ public class ConnectionComponent : Component
     public CreatedConnectionMaterial FindCreatedMaterial() => CreatedMaterial;
 }
 
+/// <summary>What a user-defined connection applies to: the name of a member type.</summary>
 public class UserDefinedConnectionCondition
 {
-    public MemberType MemberType { get; set; } = new();
+    public string MemberType { get; set; } = string.Empty;
 }
 
 public class UserDefinedConnection
