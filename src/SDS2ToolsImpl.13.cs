@@ -363,7 +363,7 @@ internal sealed partial class SDS2ToolsImpl
     }
 
     /// <summary>
-    /// Several families share one grade list. Families not listed here, including ShapeFamily.All,
+    /// Several families share one grade list. Families not listed here, including ShapeFamily.None,
     /// get an empty list, so FindSteelGrade returns null for them.
     /// </summary>
     private static SteelGradeList GetSteelGradesForFamily(ShapeFamily family)
