@@ -156,8 +156,13 @@ public class ShapeToolsTests(McpServerFixture server)
         var shape = new WideFlangeShape { SectionSize = "W8X10", Depth = 7.89, FlangeBevel = double.NaN, K1 = double.PositiveInfinity, Radius = 0 };
         shape.StructuralProperties[""] = new CommonStructuralProperties { Ix = V(double.NaN), Area = V(2.96) };
         job.MaterialFile.Shapes.Add(shape);
+        // Cruciform dimensions are copied in their subtype's branch, apart from the others.
+        job.MaterialFile.Shapes.Add(new PLCruciformShape { SectionSize = "SPLICE1", Depth = double.NaN, WebThickness = 0.5 });
         McpServerFixture.Open(job);
 
+        var cruciform = await server.CallJsonAsync("GetShapeProperties", new { sectionSize = "SPLICE1" });
+        Assert.False(cruciform.TryGetProperty("depth", out _));
+        Assert.Equal(0.5, cruciform.GetProperty("webThickness").GetDouble());
         var json = await server.CallJsonAsync("GetShapeProperties", new { sectionSize = "W8X10" });
 
         Assert.Equal(7.89, json.GetProperty("depth").GetDouble());
