@@ -87,10 +87,7 @@ public sealed class ReadOnlyTransaction : IDisposable
 {
     public ReadOnlyTransaction(Job job, bool writeExceptions)
     {
-        Job = job;
     }
-
-    public Job Job { get; }
 
     public void RefreshTable(Table table)
     {
@@ -270,8 +267,15 @@ public class Job
     public static Job FindJob(Identifier identifier) =>
         Repository.Repositories.SelectMany(r => r.Jobs).First(j => j.Name == identifier.Name);
 
+    /// <summary>Opens the job; each part's handle then names its member and position.</summary>
     public bool Open()
     {
+        foreach (var member in MemberList)
+        {
+            member.GetMaterial();
+            member.GetBolts();
+            member.GetWelds();
+        }
         Current = this;
         return true;
     }
