@@ -659,6 +659,29 @@ internal sealed partial class SDS2ToolsImpl
     }
 
     /// <summary>
+    /// Adds a drawing's handle, then that of the sheet of the given table it is placed on, if any.
+    /// </summary>
+    private static void AddDrawingAndItsSheet(List<DrawingHandle> drawingHandles, Drawing drawing, TableWithDrawings sheetTable, TableWithDrawings? sheetType)
+    {
+        AddDrawingHandle(drawingHandles, drawing, sheetType);
+        var sheet = Drawing.Get(sheetTable, drawing.Status.Sheet);
+        if (sheet is not null)
+            AddDrawingHandle(drawingHandles, sheet, sheetType);
+    }
+
+    /// <summary>The numbers of the job's members whose piecemark is one of the given marks.</summary>
+    private static List<int> MemberNumbersWithPiecemarks(ICollection<string> piecemarks) =>
+        currentJob!.Members
+            .Where(h => Member.Get(h) is Member m && piecemarks.Contains(m.Piecemark))
+            .Select(h => h.Index)
+            .ToList();
+
+    /// <summary>The drawing a stored handle names; a handle that names none is an error.</summary>
+    private static Drawing RequireDrawing(DrawingHandle handle) =>
+        Drawing.Get(ToDatabaseDrawingHandle(handle))
+            ?? throw new McpProtocolException($"Drawing not found for table {handle.Table}, index {handle.Index}.");
+
+    /// <summary>
     /// Appends every erection view that shows one of the members, followed by the erection sheet
     /// the view is placed on. Erection drawings are found by the members drawn on them, not by
     /// piecemark.
@@ -669,12 +692,8 @@ internal sealed partial class SDS2ToolsImpl
         foreach (var viewHandle in currentJob!.GetDrawingHandles(TableWithDrawings.ErectionView))
         {
             var view = Drawing.Get(viewHandle);
-            if (view is null || !view.Members.Any(m => members.Contains(m.Index)))
-                continue;
-            AddDrawingHandle(drawingHandles, view, sheetType);
-            var sheet = Drawing.Get(TableWithDrawings.ErectionSheet, view.Status.Sheet);
-            if (sheet is not null)
-                AddDrawingHandle(drawingHandles, sheet, sheetType);
+            if (view is not null && view.Members.Any(m => members.Contains(m.Index)))
+                AddDrawingAndItsSheet(drawingHandles, view, TableWithDrawings.ErectionSheet, sheetType);
         }
     }
 
@@ -727,10 +746,7 @@ internal sealed partial class SDS2ToolsImpl
 
             if (piecemarkType == PiecemarkType.Major && includeErectionDrawings && SheetTypeAllowsErectionDrawings(sheetType))
             {
-                var memberNumbers = currentJob!.Members
-                    .Where(h => Member.Get(h) is Member m && piecemarks.Contains(m.Piecemark))
-                    .Select(h => h.Index);
-                AppendErectionDrawings(drawingHandles, memberNumbers, sheetType);
+                AppendErectionDrawings(drawingHandles, MemberNumbersWithPiecemarks(piecemarks), sheetType);
             }
 
             // A minor mark's own linkage misses the Detail of its parent member, which only lists
@@ -740,12 +756,8 @@ internal sealed partial class SDS2ToolsImpl
                 foreach (var detailHandle in currentJob!.GetDrawingHandles(TableWithDrawings.Detail))
                 {
                     var detail = Drawing.Get(detailHandle);
-                    if (detail is null || !detail.BillOfMaterial.GetLines().Any(l => piecemarks.Contains(l.MinorMark)))
-                        continue;
-                    AddDrawingHandle(drawingHandles, detail, sheetType);
-                    var sheet = Drawing.Get(TableWithDrawings.DetailSheet, detail.Status.Sheet);
-                    if (sheet is not null)
-                        AddDrawingHandle(drawingHandles, sheet, sheetType);
+                    if (detail is not null && detail.BillOfMaterial.GetLines().Any(l => piecemarks.Contains(l.MinorMark)))
+                        AddDrawingAndItsSheet(drawingHandles, detail, TableWithDrawings.DetailSheet, sheetType);
                 }
             }
 
@@ -814,19 +826,19 @@ internal sealed partial class SDS2ToolsImpl
             if (badColumns.Count > 0)
                 throw new McpProtocolException(badColumns[0].col + ": " + badColumns[0].detail);
 
+            // Each column's path below the Drawing root, the same for every row.
+            var paths = columns.Select(col => string.Join(".", SplitExpressionPieces(StripDrawingColumnNamespace(col)).Skip(1))).ToList();
             var result = new List<Dictionary<string, object?>>();
             foreach (var handle in handles)
             {
-                if (Drawing.Get(ToDatabaseDrawingHandle(handle)) is null)
-                    throw new McpProtocolException($"Drawing not found for table {handle.Table}, index {handle.Index}.");
+                RequireDrawing(handle);
                 var row = new Dictionary<string, object?>
                 {
                     ["Table"] = handle.Table,
                     ["Index"] = handle.Index
                 };
-                foreach (var col in columns)
+                foreach (var path in paths)
                 {
-                    string path = string.Join(".", SplitExpressionPieces(StripDrawingColumnNamespace(col)).Skip(1));
                     var (key, value) = Instance!.EvalScheduleColumnValue(path, $"Drawing({handle.Table},{handle.Index}).{path}");
                     row[key] = value;
                 }
@@ -858,10 +870,7 @@ internal sealed partial class SDS2ToolsImpl
                 .Select(l => l.Piecemark)
                 .Where(p => !string.IsNullOrEmpty(p))
                 .ToHashSet(StringComparer.Ordinal);
-            var memberNumbers = currentJob!.Members
-                .Where(h => Member.Get(h) is Member m && piecemarks.Contains(m.Piecemark))
-                .Select(h => h.Index)
-                .ToList();
+            var memberNumbers = MemberNumbersWithPiecemarks(piecemarks);
 
             var resourceUri = StoreResource("member-id-list", memberNumbers, memberNumbers.Count, new Dictionary<string, object?>
             {
@@ -884,8 +893,7 @@ internal sealed partial class SDS2ToolsImpl
             var sequences = new List<BillOfMaterialSequenceRow>();
             foreach (var handle in handles)
             {
-                var drawing = Drawing.Get(ToDatabaseDrawingHandle(handle))
-                    ?? throw new McpProtocolException($"Drawing not found for table {handle.Table}, index {handle.Index}.");
+                var drawing = RequireDrawing(handle);
                 lines.AddRange(drawing.BillOfMaterial.GetLines()
                     .Where(l => includeHiddenLines || !l.IsLineHidden)
                     .Select(l => ToBillOfMaterialLineRow(handle, drawing.Name, l)));
