@@ -97,7 +97,8 @@ public abstract class RolledShape : Shape
     public double WeightPerUnitFoot { get; set; }
 }
 
-public class WideFlangeShape : RolledShape
+/// <summary>The rolled shapes with flanges and a web: W, S, C and the tees.</summary>
+public abstract class FlangedShape : RolledShape
 {
     public double Depth { get; set; }
     public double NominalDepth { get; set; }
@@ -107,73 +108,39 @@ public class WideFlangeShape : RolledShape
     public double KDetail { get; set; }
     public double KDesign { get; set; }
     public double FlangeGage { get; set; }
-    public double K1 { get; set; }
     public double FlangeBevel { get; set; }
+}
+
+public class WideFlangeShape : FlangedShape
+{
+    public double K1 { get; set; }
     public SeismicAccessHoleType SeismicAccessHole { get; set; }
     public double Radius { get; set; }
 
     public CommonStructuralProperties? GetStructuralProperties(SteelGrade? grade) => StructuralPropertiesFor<CommonStructuralProperties>(grade);
 }
 
-public class SFlangeShape : RolledShape
+public class SFlangeShape : FlangedShape
 {
-    public double Depth { get; set; }
-    public double NominalDepth { get; set; }
-    public double FlangeWidth { get; set; }
-    public double FlangeThickness { get; set; }
-    public double WebThickness { get; set; }
-    public double KDetail { get; set; }
-    public double KDesign { get; set; }
-    public double FlangeGage { get; set; }
-    public double FlangeBevel { get; set; }
-
     public CommonStructuralProperties? GetStructuralProperties(SteelGrade? grade) => StructuralPropertiesFor<CommonStructuralProperties>(grade);
 }
 
-public class ChannelShape : RolledShape
+public class ChannelShape : FlangedShape
 {
-    public double Depth { get; set; }
-    public double NominalDepth { get; set; }
-    public double FlangeWidth { get; set; }
-    public double FlangeThickness { get; set; }
-    public double WebThickness { get; set; }
-    public double KDetail { get; set; }
-    public double KDesign { get; set; }
-    public double FlangeGage { get; set; }
-    public double FlangeBevel { get; set; }
     public double Radius { get; set; }
 
     public ChannelTeeStructuralProperties? GetStructuralProperties(SteelGrade? grade) => StructuralPropertiesFor<ChannelTeeStructuralProperties>(grade);
 }
 
-public class WTeeShape : RolledShape
+public class WTeeShape : FlangedShape
 {
-    public double Depth { get; set; }
-    public double NominalDepth { get; set; }
-    public double FlangeWidth { get; set; }
-    public double FlangeThickness { get; set; }
-    public double WebThickness { get; set; }
-    public double KDetail { get; set; }
-    public double KDesign { get; set; }
-    public double FlangeGage { get; set; }
-    public double FlangeBevel { get; set; }
     public double Radius { get; set; }
 
     public ChannelTeeStructuralProperties? GetStructuralProperties(SteelGrade? grade) => StructuralPropertiesFor<ChannelTeeStructuralProperties>(grade);
 }
 
-public class STeeShape : RolledShape
+public class STeeShape : FlangedShape
 {
-    public double Depth { get; set; }
-    public double NominalDepth { get; set; }
-    public double FlangeWidth { get; set; }
-    public double FlangeThickness { get; set; }
-    public double WebThickness { get; set; }
-    public double KDetail { get; set; }
-    public double KDesign { get; set; }
-    public double FlangeGage { get; set; }
-    public double FlangeBevel { get; set; }
-
     public ChannelTeeStructuralProperties? GetStructuralProperties(SteelGrade? grade) => StructuralPropertiesFor<ChannelTeeStructuralProperties>(grade);
 }
 
