@@ -21,8 +21,7 @@ internal sealed partial class SDS2ToolsImpl
         {
             var descriptions = new List<string>();
             int memberCount = Instance.MemberCount();
-            // With no members in the model, an empty list is returned, and not even the non-member
-            // forms are offered.
+            // With no members in the model, only the forms that need no member are offered.
             if (memberCount > 0)
             {
                 descriptions.Add($"Member(1..{memberCount})                 — full member object");
@@ -31,10 +30,10 @@ internal sealed partial class SDS2ToolsImpl
                 descriptions.Add("Bolt(memberNum, index)              — bolt on a member (0-based index)");
                 descriptions.Add("Weld(memberNum, index)              — weld on a member (0-based index)");
                 descriptions.Add("Hole(memberNum, matIndex, holeIdx)  — hole on a material (all 0-based)");
-                descriptions.Add("Drawing(\"TableName\", \"name\") or Drawing(\"TableName\", index) — a drawing/sheet (TableName is a TableWithDrawings value, e.g. DetailSheet, GatherSheet, ErectionSheet)");
-                descriptions.Add("TypeName()                          — any DesignData.* singleton with a no-arg Get() (e.g. Job())");
-                descriptions.Add("Use ListAPITypes to discover all available DesignData types and their Get() signatures.");
             }
+            descriptions.Add("Drawing(\"TableName\", \"name\") or Drawing(\"TableName\", index) — a drawing/sheet (TableName is a TableWithDrawings value, e.g. DetailSheet, GatherSheet, ErectionSheet)");
+            descriptions.Add("TypeName()                          — any DesignData.* singleton with a no-arg Get() (e.g. Job())");
+            descriptions.Add("Use ListAPITypes to discover all available DesignData types and their Get() signatures.");
             return descriptions;
         });
     }

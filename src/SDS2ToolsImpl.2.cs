@@ -149,6 +149,14 @@ internal sealed partial class SDS2ToolsImpl
                 return null; // can't pre-enumerate attribute names; accept and let eval resolve
             }
 
+            // ---- End(...) selector — walks to that member end, as evaluation does ----
+            if (segment.StartsWith("End(", StringComparison.Ordinal) && segment.EndsWith(")", StringComparison.Ordinal))
+            {
+                currentType = typeof(DesignData.SDS2.Model.MemberEnd);
+                currentValue = currentValue is null ? null : ResolveMemberEnd(currentValue, segment["End(".Length..^1]);
+                continue;
+            }
+
             // ---- Property segment via reflection ----
             Type runtimeType = currentValue?.GetType() ?? currentType;
             // Takes the first match by name, which can differ from the most-derived choice that
@@ -351,7 +359,7 @@ internal sealed partial class SDS2ToolsImpl
             // Member.MemberType shadowing MemberBrief.MemberType).
             PropertyInfo? property = current.GetType().GetProperties()
                 .Where(p => p.Name == piece && p.GetMethod != null)
-                .OrderByDescending(p => p.DeclaringType!.IsSubclassOf(current.GetType()) ? 1 : 0)
+                .OrderByDescending(p => current.GetType().IsSubclassOf(p.DeclaringType!) ? 0 : 1)
                 .FirstOrDefault();
             if (property == null)
             {

@@ -48,8 +48,8 @@ internal sealed partial class SDS2ToolsImpl
             if (invalidColumns.Count > 0)
                 throw new McpProtocolException($"{invalidColumns[0].col}: {invalidColumns[0].error}");
 
-            // An empty or blank resource means every member in the job, not an empty schedule.
-            var handles = memberNumbers.Count > 0
+            // An empty or blank URI means every member in the job; an empty resource, no rows.
+            var handles = memberNumbers.Count > 0 || !string.IsNullOrWhiteSpace(memberNumbersResource)
                 ? memberNumbers
                 : currentJob!.Members.Select(h => h.Index);
 
@@ -87,7 +87,7 @@ internal sealed partial class SDS2ToolsImpl
 
             using var readTransaction = new ReadOnlyTransaction(currentJob!, writeExceptions: false);
             readTransaction.RefreshTable(Table.Member);
-            var handles = memberNumbers.Count > 0
+            var handles = memberNumbers.Count > 0 || !string.IsNullOrWhiteSpace(memberNumbersResource)
                 ? memberNumbers.Select(n => new MemberHandle(n))
                 : currentJob!.Members;
             foreach (var h in handles)

@@ -358,14 +358,14 @@ internal sealed partial class SDS2ToolsImpl
         // Validate columns using a sample material before evaluating per item errors.
         MaterialHandle? firstMaterial = materials.Count > 0 ? materials[0] : null;
         // The sample comes from the first handle only. It stays null when the list is empty, the
-        // member is missing or the index is too large, and validation then falls back to type-only
-        // checks.
+        // member is missing or the index is out of range, and validation then falls back to
+        // type-only checks.
         Material? sampleMaterial = null;
         if (firstMaterial is not null)
         {
             var member = Member.Get(new MemberHandle(firstMaterial.MemberNumber));
             var list = member?.GetMaterial();
-            if (list is not null && firstMaterial.MaterialIndex < list.Count)
+            if (list is not null && firstMaterial.MaterialIndex >= 0 && firstMaterial.MaterialIndex < list.Count)
                 sampleMaterial = list[firstMaterial.MaterialIndex];
         }
 
@@ -431,11 +431,8 @@ internal sealed partial class SDS2ToolsImpl
         RequireCurrentJob();
 
         var materialHandles = new List<MaterialHandle>();
-        // An empty list means every member in the current job. Job member handles are cast to
-        // TableIndexHandle to get their numbers.
-        var memberIds = memberNumbers.Count > 0
-            ? memberNumbers
-            : currentJob!.Members.Select(h => ((TableIndexHandle)h).Index);
+        // An empty list gives no handles; the callers expand an empty URI to every member.
+        var memberIds = memberNumbers;
 
         foreach (var memberNum in memberIds)
         {

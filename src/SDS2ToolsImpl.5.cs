@@ -26,16 +26,15 @@ internal sealed partial class SDS2ToolsImpl
 {
     /// <summary>
     /// Builds one handle per bolt slot, as (member number, position in that member's bolt list). An
-    /// empty list means every member in the job. Member numbers with no member are skipped
+    /// empty list gives none. Member numbers with no member are skipped
     /// silently, so the result can be shorter than the input implies.
     /// </summary>
     private static List<BoltHandle> GatherBoltHandlesFromMembers(List<int> memberNumbers)
     {
         RequireCurrentJob();
         List<BoltHandle> boltHandles = new List<BoltHandle>();
-        // An empty list is the signal for the whole job; to get zero handles, the caller must not
-        // call this at all.
-        IEnumerable<int> memberNumbersEnumerable = ((memberNumbers.Count > 0) ? memberNumbers : currentJob.Members.Select((MemberHandle h) => h.Index));
+        // An empty list gives no handles; the callers expand an empty URI to every member.
+        IEnumerable<int> memberNumbersEnumerable = memberNumbers;
         foreach (int memberNumber in memberNumbersEnumerable)
         {
             MemberHandle handle = new MemberHandle(memberNumber);
@@ -78,7 +77,7 @@ internal sealed partial class SDS2ToolsImpl
         {
             Member sampleMember = Member.Get(new MemberHandle(firstBoltHandle.MemberNumber));
             BoltList sampleBolts = sampleMember?.GetBolts();
-            if (sampleBolts != null && firstBoltHandle.BoltIndex < sampleBolts.Count)
+            if (sampleBolts != null && firstBoltHandle.BoltIndex >= 0 && firstBoltHandle.BoltIndex < sampleBolts.Count)
             {
                 sampleBolt = sampleBolts[firstBoltHandle.BoltIndex];
             }
@@ -367,16 +366,14 @@ internal sealed partial class SDS2ToolsImpl
     }
 
     /// <summary>
-    /// Mirrors GatherBoltHandlesFromMembers for welds: an empty list means every member, and
+    /// Mirrors GatherBoltHandlesFromMembers for welds: an empty list gives none, and
     /// missing members are skipped.
     /// </summary>
     private static List<WeldHandle> GatherWeldHandlesFromMembers(List<int> memberNumbers)
     {
         RequireCurrentJob();
         List<WeldHandle> weldHandles = new List<WeldHandle>();
-        IEnumerable<int> memberNumbersEnumerable = ((memberNumbers.Count > 0)
-            ? memberNumbers
-            : currentJob.Members.Select((MemberHandle h) => h.Index));
+        IEnumerable<int> memberNumbersEnumerable = memberNumbers;
         foreach (int memberNumber in memberNumbersEnumerable)
         {
             MemberHandle handle = new MemberHandle(memberNumber);
@@ -477,7 +474,7 @@ internal sealed partial class SDS2ToolsImpl
         {
             Member sampleMember = Member.Get(new MemberHandle(firstWeldHandle.MemberNumber));
             WeldList sampleWelds = sampleMember?.GetWelds();
-            if (sampleWelds != null && firstWeldHandle.WeldIndex < sampleWelds.Count)
+            if (sampleWelds != null && firstWeldHandle.WeldIndex >= 0 && firstWeldHandle.WeldIndex < sampleWelds.Count)
             {
                 sampleWeld = sampleWelds[firstWeldHandle.WeldIndex];
             }

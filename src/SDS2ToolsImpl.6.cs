@@ -213,9 +213,8 @@ internal sealed partial class SDS2ToolsImpl
                 throw new McpProtocolException($"Resource payload for {memberNumbersResource} is not a member number list.");
             }
 
-            // An empty member list is treated the same as no resource and expands to every member
-            // in the job, not to an empty result.
-            memberNumbers = ids.Count > 0 ? ids : currentJob!.Members.Select(h => h.Index);
+            // An empty member list gives an empty result; only no resource means every member.
+            memberNumbers = ids;
         }
         else
         {
@@ -273,9 +272,8 @@ internal sealed partial class SDS2ToolsImpl
                 throw new McpProtocolException($"Resource payload for {memberNumbersResource} is not a member number list.");
             }
 
-            // An empty member list is treated the same as no resource and expands to every member
-            // in the job, not to an empty result.
-            memberNumbers = ids.Count > 0 ? ids : currentJob!.Members.Select(h => h.Index);
+            // An empty member list gives an empty result; only no resource means every member.
+            memberNumbers = ids;
         }
         else
         {
@@ -618,9 +616,8 @@ internal sealed partial class SDS2ToolsImpl
         // keeps each (type, index) pair only once, in first-seen order.
         var seen = new HashSet<(TableWithDrawings DrawingType, int DrawingIndex)>();
 
-        // An empty member list means every member in the job, matching the handle-gathering
-        // helpers.
-        var candidateMembers = memberNumbers.Count > 0 ? memberNumbers : currentJob!.Members.Select(h => h.Index);
+        // An empty member list gives no drawings, matching the handle-gathering helpers.
+        var candidateMembers = memberNumbers;
         foreach (var memberNum in candidateMembers)
         {
             var member = Member.Get(new MemberHandle(memberNum));
@@ -714,12 +711,13 @@ internal sealed partial class SDS2ToolsImpl
             using var tx = new ReadOnlyTransaction(currentJob!, false);
             tx.RefreshTable(Table.Member);
 
-            var memberNumbers = GetMemberListFromResource(memberNumbersResource);
+            var memberNumbers = string.IsNullOrWhiteSpace(memberNumbersResource)
+                ? currentJob!.Members.Select(h => h.Index).ToList()
+                : GetMemberListFromResource(memberNumbersResource);
             var drawingHandles = GatherDrawingHandlesFromMembers(memberNumbers, sheetType);
             if (includeErectionDrawings && SheetTypeAllowsErectionDrawings(sheetType))
             {
-                AppendErectionDrawings(drawingHandles,
-                    memberNumbers.Count > 0 ? memberNumbers : currentJob!.Members.Select(h => h.Index), sheetType);
+                AppendErectionDrawings(drawingHandles, memberNumbers, sheetType);
             }
 
             return BuildDrawingHandleListResource(drawingHandles, previewCount,

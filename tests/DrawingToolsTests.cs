@@ -80,11 +80,13 @@ public class DrawingToolsTests(McpServerFixture server)
         var all = await server.CallJsonAsync("GetDrawingHandlesFromMembers", new { memberNumbersResource = members, previewCount = 1 });
         var erectionSheets = await server.CallJsonAsync("GetDrawingHandlesFromMembers", new { memberNumbersResource = members, sheetType = "ErectionSheet" });
         var noErection = await server.CallJsonAsync("GetDrawingHandlesFromMembers", new { memberNumbersResource = members, includeErectionDrawings = false });
+        var none = await server.CallJsonAsync("GetDrawingHandlesFromMembers", new { memberNumbersResource = await MemberIds() });
 
         Assert.Equal(["Detail:0", "DetailSheet:0", "ErectionView:0", "ErectionSheet:0"], await Stored(all));
         Assert.Equal(["Detail:0"], Handles(all.GetProperty("previewDrawingHandles")));
         Assert.Equal(["ErectionSheet:0"], await Stored(erectionSheets));
         Assert.Equal(["Detail:0", "DetailSheet:0"], await Stored(noErection));
+        Assert.Equal(0, none.GetProperty("count").GetInt32());
     }
 
     [Fact]

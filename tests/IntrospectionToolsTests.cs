@@ -48,7 +48,7 @@ public class IntrospectionToolsTests(McpServerFixture server)
     private Task<string> Property(string expression) => server.CallTextAsync("GetAPIProperty", new { expression });
 
     [Fact]
-    public async Task IntrospectExpressionToplevelDescriptions_gives_the_member_range_and_nothing_for_an_empty_job()
+    public async Task IntrospectExpressionToplevelDescriptions_gives_the_member_range_and_only_the_memberless_forms_for_an_empty_job()
     {
         OpenJob();
         var descriptions = Strings(await server.CallJsonAsync("IntrospectExpressionToplevelDescriptions"));
@@ -58,7 +58,7 @@ public class IntrospectionToolsTests(McpServerFixture server)
         Assert.Equal(9, descriptions.Length);
         Assert.StartsWith("Member(1..2) ", descriptions[0]);
         Assert.StartsWith("MemberBrief(1..2) ", descriptions[1]);
-        Assert.Empty(none.EnumerateArray());
+        Assert.Equal(descriptions[^3..], Strings(none));
     }
 
     [Fact]

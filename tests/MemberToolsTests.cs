@@ -135,6 +135,7 @@ public class MemberToolsTests(McpServerFixture server)
         var counts = await server.CallJsonAsync("GetMemberCountByType", new { memberNumbersResource = await Store(4, 1, 2, 99) });
         Assert.Equal(new[] { "Beam/Beam/2", "Member/Girt/1" }, counts.EnumerateArray().Select(c =>
             $"{c.GetProperty("memberType").GetString()}/{c.GetProperty("memberTypeDescription").GetString()}/{c.GetProperty("count").GetInt32()}"));
+        Assert.Empty((await server.CallJsonAsync("GetMemberCountByType", new { memberNumbersResource = await Store() })).EnumerateArray());
 
         var byName = await server.CallJsonAsync("GetMemberIdsByType", new { memberType = "Member", previewCount = 5 });
         Assert.Equal(new[] { 4, 5, 6 }, Ints(byName.GetProperty("previewMemberNumbers")));
@@ -187,6 +188,11 @@ public class MemberToolsTests(McpServerFixture server)
         Assert.Contains("Member.Mark: [Mark] not found on [Member]. Available: ", error);
         Assert.Contains("Unknown tool shorthand [GetWeight()]",
             await server.CallErrorAsync("GetMemberSchedule", new { memberNumbersResource = "", columns = new[] { "GetWeight()" } }));
+        // An End(...) segment validates as it evaluates; a resource of no members gives no rows.
+        Member.Get(new(1))!.Left = new() { Location = new() { X = 12.5 } };
+        var ends = await server.CallJsonAsync("GetMemberSchedule", new { memberNumbersResource = await Store(1), columns = new[] { "Member.End(Left).Location.X" } });
+        Assert.Equal(12.5, ends[0].GetProperty("End(Left).Location.X").GetDouble());
+        Assert.Equal(0, (await server.CallJsonAsync("GetMemberSchedule", new { memberNumbersResource = await Store(), columns = new[] { "Member.Piecemark" } })).GetArrayLength());
     }
 
     [Fact]

@@ -326,11 +326,11 @@ public class PartToolsTests(McpServerFixture server)
             new { memberNumbersResource = "", previewCount = 0 }));
         Assert.Equal(0, (await server.CallJsonAsync("GetHoleGroupSchedule",
             new { holeGroupsResource = "", columns = new[] { "HoleGroup.Diameter" } })).GetArrayLength());
-        // An empty member list stands for every member of the job.
-        Assert.Equal(3, (await server.CallJsonAsync("GetWeldHandlesFromMembers",
-            new { memberNumbersResource = none, previewCount = 0 })).GetProperty("count").GetInt32());
-        Assert.Equal(5, (await server.CallJsonAsync("GetHoleHandlesFromMembers",
-            new { memberNumbersResource = none, previewCount = 0 })).GetProperty("count").GetInt32());
+        // An empty member list gives nothing, not every member of the job.
+        foreach (var tool in new[] { "GetMaterialHandlesFromMembers", "GetBoltHandlesFromMembers", "GetWeldHandlesFromMembers", "GetHoleHandlesFromMembers", "GetHoleGroupsFromMembers" })
+            Assert.Equal(0, (await server.CallJsonAsync(tool, new { memberNumbersResource = none, previewCount = 0 })).GetProperty("count").GetInt32());
+        foreach (var (tool, column) in new[] { ("GetMaterialScheduleFromMembers", "Material.Piecemark"), ("GetBoltScheduleFromMembers", "Bolt.Diameter"), ("GetWeldScheduleFromMembers", "Weld.Process") })
+            Assert.Equal(0, (await server.CallJsonAsync(tool, new { memberNumbersResource = none, columns = new[] { column } })).GetArrayLength());
         // An empty handle list gives no rows and no weight, but its columns are still checked.
         Assert.Equal(0, (await server.CallJsonAsync("GetMaterialSchedule",
             new { materialHandlesResource = noMaterials, columns = new[] { "Material.Piecemark" } })).GetArrayLength());

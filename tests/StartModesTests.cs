@@ -1,3 +1,4 @@
+using System.IO.Pipes;
 using DesignData.SDS2.Database;
 using DesignData.SDS2.Model;
 using PipeHost;
@@ -127,6 +128,20 @@ public class StartModesTests(McpServerFixture server)
         Assert.True(SpinWait.SpinUntil(() => hostShutdownRequested, 5000));
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => SDS2Connection.SendRequestAsync("ClearSelection"));
         Assert.Equal("SDS2 pipe is not connected.", error.Message);
+
+        // The host stops reading while the server answers a health check: the bridge still shuts
+        // down, freeing the pipes, and asks the host process to stop.
+        hostShutdownRequested = false;
+        using var toServer = new AnonymousPipeServerStream(PipeDirection.Out, HandleInheritability.Inheritable);
+        var fromServer = new AnonymousPipeServerStream(PipeDirection.In, HandleInheritability.Inheritable);
+        Assert.True(SDS2Connection.StartPipeServer(5125, toServer.GetClientHandleAsString(), fromServer.GetClientHandleAsString()));
+        toServer.ClientSafePipeHandle.SetHandleAsInvalid();
+        fromServer.ClientSafePipeHandle.SetHandleAsInvalid();
+        Assert.Contains("ready", new StreamReader(fromServer).ReadLine());
+        fromServer.Dispose();
+        toServer.Write("{\"seq\":1,\"cmd\":\"HealthCheck\"}\n"u8);
+
+        Assert.True(SpinWait.SpinUntil(() => hostShutdownRequested, 5000));
         SDS2Connection.SetHostShutdownCallback(null);
     }
 }
