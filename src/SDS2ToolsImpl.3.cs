@@ -49,7 +49,7 @@ internal sealed partial class SDS2ToolsImpl
                 throw new McpProtocolException($"{invalidColumns[0].col}: {invalidColumns[0].error}");
 
             // An empty or blank URI means every member in the job; an empty resource, no rows.
-            var handles = memberNumbers.Count > 0 || !string.IsNullOrWhiteSpace(memberNumbersResource)
+            var handles = !string.IsNullOrWhiteSpace(memberNumbersResource)
                 ? memberNumbers
                 : currentJob!.Members.Select(h => h.Index);
 
@@ -87,7 +87,7 @@ internal sealed partial class SDS2ToolsImpl
 
             using var readTransaction = new ReadOnlyTransaction(currentJob!, writeExceptions: false);
             readTransaction.RefreshTable(Table.Member);
-            var handles = memberNumbers.Count > 0 || !string.IsNullOrWhiteSpace(memberNumbersResource)
+            var handles = !string.IsNullOrWhiteSpace(memberNumbersResource)
                 ? memberNumbers.Select(n => new MemberHandle(n))
                 : currentJob!.Members;
             foreach (var h in handles)

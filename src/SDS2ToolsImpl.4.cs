@@ -432,9 +432,7 @@ internal sealed partial class SDS2ToolsImpl
 
         var materialHandles = new List<MaterialHandle>();
         // An empty list gives no handles; the callers expand an empty URI to every member.
-        var memberIds = memberNumbers;
-
-        foreach (var memberNum in memberIds)
+        foreach (var memberNum in memberNumbers)
         {
             var handle = new MemberHandle(memberNum);
             var member = Member.Get(handle);

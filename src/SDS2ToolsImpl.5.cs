@@ -34,8 +34,7 @@ internal sealed partial class SDS2ToolsImpl
         RequireCurrentJob();
         List<BoltHandle> boltHandles = new List<BoltHandle>();
         // An empty list gives no handles; the callers expand an empty URI to every member.
-        IEnumerable<int> memberNumbersEnumerable = memberNumbers;
-        foreach (int memberNumber in memberNumbersEnumerable)
+        foreach (int memberNumber in memberNumbers)
         {
             MemberHandle handle = new MemberHandle(memberNumber);
             Member member = Member.Get(handle);
@@ -373,8 +372,7 @@ internal sealed partial class SDS2ToolsImpl
     {
         RequireCurrentJob();
         List<WeldHandle> weldHandles = new List<WeldHandle>();
-        IEnumerable<int> memberNumbersEnumerable = memberNumbers;
-        foreach (int memberNumber in memberNumbersEnumerable)
+        foreach (int memberNumber in memberNumbers)
         {
             MemberHandle handle = new MemberHandle(memberNumber);
             Member member = Member.Get(handle);

@@ -617,8 +617,7 @@ internal sealed partial class SDS2ToolsImpl
         var seen = new HashSet<(TableWithDrawings DrawingType, int DrawingIndex)>();
 
         // An empty member list gives no drawings, matching the handle-gathering helpers.
-        var candidateMembers = memberNumbers;
-        foreach (var memberNum in candidateMembers)
+        foreach (var memberNum in memberNumbers)
         {
             var member = Member.Get(new MemberHandle(memberNum));
             // Drawings are looked up by piecemark, so members without one cannot contribute any
