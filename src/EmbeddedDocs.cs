@@ -16,8 +16,7 @@ public static class EmbeddedDocs
     /// </summary>
     private static readonly Lazy<string> Conventions = new(() =>
     {
-        Assembly assembly = Assembly.GetExecutingAssembly();
-        using Stream stream = assembly.GetManifestResourceStream(ConventionsResourceName) ??
+        using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(ConventionsResourceName) ??
                               throw new InvalidOperationException("Conventions embedded resource not found.");
         using var reader = new StreamReader(stream, System.Text.Encoding.UTF8);
         return reader.ReadToEnd();
@@ -25,8 +24,7 @@ public static class EmbeddedDocs
     
     private static readonly Lazy<string> UsageInstructions = new(() =>
     {
-        Assembly assembly = Assembly.GetExecutingAssembly();
-        using Stream stream = assembly.GetManifestResourceStream(InstructionsResourceName) ??
+        using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(InstructionsResourceName) ??
                               throw new InvalidOperationException("UsageInstructions embedded resource not found.");
         using var reader = new StreamReader(stream, System.Text.Encoding.UTF8);
         return reader.ReadToEnd();

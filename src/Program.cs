@@ -63,10 +63,10 @@ namespace sds2_mcp
                     return RunTestCommand(command, result.GetValue(jobRepository), result.GetValue(jobName));
                 var readHandle = result.GetValue(readHandleOption);
                 var writeHandle = result.GetValue(writeHandleOption);
-                var jobName_ = result.GetValue(jobName);
+                var job = result.GetValue(jobName);
                 var repo = result.GetValue(jobRepository);
                 var datadir = result.GetValue(dataDir);
-                return RunServer(readHandle: readHandle, writeHandle: writeHandle, repo: repo, job: jobName_, datadir: datadir);
+                return RunServer(readHandle: readHandle, writeHandle: writeHandle, repo: repo, job: job, datadir: datadir);
             });
             // The exit code is whatever the chosen mode returns; for RunServer, 1 if startup failed,
             // and 0 once the SDS2 processing loop quits.
@@ -324,8 +324,7 @@ namespace sds2_mcp
 
             // The main thread does SDS2 processing until quit. A return of 0 means only that the
             // loop ended, not that the HTTP thread has stopped.
-            var setup = SDS2ToolsImpl.Setup();
-            setup.ProcessUntilQuit();
+            SDS2ToolsImpl.Setup().ProcessUntilQuit();
             return 0;
         }
 
@@ -349,8 +348,7 @@ namespace sds2_mcp
             });
             replThread.Start();
 
-            var setup = SDS2ToolsImpl.Setup();
-            setup.ProcessUntilQuit();
+            SDS2ToolsImpl.Setup().ProcessUntilQuit();
 
             // SDS2 thread exited -- stop everything
             replThread.Join(5000);
@@ -382,8 +380,7 @@ namespace sds2_mcp
             });
             replThread.Start();
 
-            var setup = SDS2ToolsImpl.Setup();
-            setup.ProcessUntilQuit();
+            SDS2ToolsImpl.Setup().ProcessUntilQuit();
             return 0;
         }
 
@@ -403,7 +400,7 @@ namespace sds2_mcp
             return string.Equals(p1, p2, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static bool OpenJob(string? repoURL, string? jobName, string? datadirPath = null)
+        private static bool OpenJob(string? repoPath, string? jobName, string? datadirPath = null)
         {
             // Stored credentials are required, so a login must already exist before the server can
             // open a job.
@@ -448,7 +445,7 @@ namespace sds2_mcp
                 foreach (DesignData.SDS2.Database.Repository repo in repositories)
                 {
                     // With no repository given, the first repository in the list is used.
-                    if (repoURL != null && !PathsMatch(repo.ShadowPath, repoURL))
+                    if (repoPath != null && !PathsMatch(repo.ShadowPath, repoPath))
                     {
                         continue; // Not the selected repo so skip it
                     }

@@ -289,12 +289,12 @@ internal sealed class SDS2Connection
             // bufferSize -1 selects the default buffer size; leaveOpen lets Shutdown own disposal
             // of the pipe.
             using var reader = new StreamReader(pipeIn, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: -1, leaveOpen: true);
-            using var rx = new StreamWriter(pipeOut, new UTF8Encoding(false), leaveOpen: true) { AutoFlush = true };
+            using var writer = new StreamWriter(pipeOut, new UTF8Encoding(false), leaveOpen: true) { AutoFlush = true };
             
             lock (writeLock)
             {
                 // The ready handshake uses seq 0 and reports the HTTP port to the host.
-                rx.WriteLine(JsonSerializer.Serialize(new { seq = 0, cmd = "ready", http_port }));
+                writer.WriteLine(JsonSerializer.Serialize(new { seq = 0, cmd = "ready", http_port }));
             }
             
             while (running)
@@ -355,7 +355,7 @@ internal sealed class SDS2Connection
                             {
                                 lock (writeLock)
                                 {
-                                    rx.WriteLine(JsonSerializer.Serialize(
+                                    writer.WriteLine(JsonSerializer.Serialize(
                                         new { seq = seq, cmd = "HealthCheck", healthy = true }));
                                 }
                             }
@@ -393,7 +393,7 @@ internal sealed class SDS2Connection
                     {
                         lock (writeLock)
                         {
-                            rx.WriteLine(JsonSerializer.Serialize(new { seq = replySeq, cmd = "not implemented" }));
+                            writer.WriteLine(JsonSerializer.Serialize(new { seq = replySeq, cmd = "not implemented" }));
                         }
                     }
                     catch (ObjectDisposedException)

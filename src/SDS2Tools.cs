@@ -953,7 +953,7 @@ internal sealed class SDS2Tools
         {
             // The null-forgiving operator is sound here because the filter above kept only methods
             // where this same attribute lookup returned non-null.
-            var attributes = method.GetCustomAttribute<McpServerToolAttribute>()!;
+            var toolAttribute = method.GetCustomAttribute<McpServerToolAttribute>()!;
             // A method without a DescriptionAttribute falls back to an empty string, which the
             // branch below turns into a description made of the field list alone.
             var baseDesc = method.GetCustomAttribute<DescriptionAttribute>()?.Description ?? string.Empty;
@@ -983,9 +983,9 @@ internal sealed class SDS2Tools
             {
                 Name = method.Name,
                 Description = description,
-                ReadOnly = attributes.ReadOnly,
-                Destructive = attributes.Destructive,
-                Idempotent = attributes.Idempotent,
+                ReadOnly = toolAttribute.ReadOnly,
+                Destructive = toolAttribute.Destructive,
+                Idempotent = toolAttribute.Idempotent,
             });
         }
     }

@@ -379,7 +379,7 @@ internal sealed partial class SDS2ToolsImpl
     }
 
     // ---------------------------------------------------------------
-    // Member-collection helpers — single sequence-keyed enumeration path.
+    // Member-collection helpers.
     // ---------------------------------------------------------------
 
     /// <summary>

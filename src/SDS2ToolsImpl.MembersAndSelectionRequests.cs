@@ -49,12 +49,12 @@ internal sealed partial class SDS2ToolsImpl
                 throw new McpProtocolException($"{invalidColumns[0].col}: {invalidColumns[0].error}");
 
             // An empty or blank URI means every member in the job; an empty resource, no rows.
-            var handles = !string.IsNullOrWhiteSpace(memberNumbersResource)
+            var rowMemberNumbers = !string.IsNullOrWhiteSpace(memberNumbersResource)
                 ? memberNumbers
                 : currentJob!.Members.Select(h => h.Index);
 
             var rows = new List<Dictionary<string, object?>>();
-            foreach (var num in handles)
+            foreach (var num in rowMemberNumbers)
             {
                 // MemberNumber is set first. A column whose evaluated key is also "MemberNumber"
                 // would overwrite it.
@@ -108,10 +108,9 @@ internal sealed partial class SDS2ToolsImpl
                 counts[key] = counts.TryGetValue(key, out var c) ? c + 1 : 1;
             }
 
-            var entries = counts
+            return counts
                 .Select(kvp => new MemberCountEntry(kvp.Key.Name, kvp.Key.Description, kvp.Value))
                 .ToList();
-            return entries;
         });
     }
     

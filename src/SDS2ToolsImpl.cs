@@ -89,23 +89,20 @@ internal sealed partial class SDS2ToolsImpl
 
 	public static async Task<string> GetSDS2Version()
 	{
-		var result = await EnqueueOnMainThread(() =>
+		return await EnqueueOnMainThread(() =>
 		{
-			DesignData.SDS2.Database.Version version = DesignData.SDS2.Database.Version.ProgramVersion;
-			return version.ToString();
+			return DesignData.SDS2.Database.Version.ProgramVersion.ToString();
 		});
-		return result;
 	}
 
 	public static async Task<string> GetSDS2OpenJob()
 	{
-		var result = await EnqueueOnMainThread(() =>
+		return await EnqueueOnMainThread(() =>
 		{
 			// Reading the job id through the queue keeps it consistent with job changes made on
 			// the main thread.
 			return currentJobId; // may be null
 		});
-		return result;
 	}
 
 	private int MemberCount()
@@ -115,42 +112,38 @@ internal sealed partial class SDS2ToolsImpl
 		// count reflects current job data.
 		using var transaction = new ReadOnlyTransaction(currentJob!, false);
 		transaction.RefreshTable(Table.Member);
-		var list = currentJob!.Members;
-		return list.Count;
+		return currentJob!.Members.Count;
 	}
 
 	public static async Task<int> GetMemberCount()
 	{
-		var result = await EnqueueOnMainThread(Instance!.MemberCount);
-		return result;
+		return await EnqueueOnMainThread(Instance!.MemberCount);
 	}
 
 	private static List<int> GatherAllMemberIds()
 	{
 		RequireCurrentJob();
 		using var transaction = new ReadOnlyTransaction(currentJob!, false);
-		List<int> information = [];
+		List<int> memberIds = [];
 		transaction.RefreshTable(Table.Member);
 		foreach (MemberHandle member in currentJob!.Members)
 		{
-			information.Add(member.Index);
+			memberIds.Add(member.Index);
 		}
-		return information;
+		return memberIds;
 	}
 
 	public static async Task<string> GetAllMemberIds()
 	{
-		var result = await EnqueueOnMainThread(() =>
+		return await EnqueueOnMainThread(() =>
 		{
-			List<int> information = GatherAllMemberIds();
-			string resourceUri = StoreResource(
+			List<int> memberIds = GatherAllMemberIds();
+			return StoreResource(
 				"member-id-list",
-				information,
-				information.Count,
+				memberIds,
+				memberIds.Count,
 				new Dictionary<string, object?>());
-			return resourceUri;
 		});
-		return result;
 	}
 
 	private (string, object?) EvalScheduleColumnValue(string header, string expression)
@@ -371,8 +364,7 @@ internal sealed partial class SDS2ToolsImpl
 
     private List<string> GetPropertyListForObject(object obj)
     {
-        var type = obj.GetType();
-        return type.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.GetProperty)
+        return obj.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.GetProperty)
                     .Select(p => p.Name)
                     .ToList();
     }
@@ -526,7 +518,7 @@ internal sealed partial class SDS2ToolsImpl
                             t.Name == typeName
                             && !t.IsAbstract && !t.IsInterface && t.IsPublic
                             && t.FullName?.StartsWith("DesignData.SDS2.", StringComparison.Ordinal) == true
-                            && t.Namespace?.StartsWith(TransactionHost.Namespace, StringComparison.Ordinal) == true
+                            && t.Namespace?.StartsWith(CadApi.Namespace, StringComparison.Ordinal) == true
                             && t.GetProperty("Handle") == null)
                         .ToList();
 
