@@ -12,7 +12,7 @@ internal static class ConnectionTypeTests
         // returns false. This is an environment limitation, not a product
         // failure, so it is reported as skipped (⚠ SKIP, exit 0) rather than
         // as a failure.
-        if (!DesignData.SDS2.Linker.Link((DesignData.SDS2.MajorVersion)2027, 0))
+        if (!DesignData.SDS2.Linker.Link(DesignData.SDS2.MajorVersion.SDS2027, 0))
         {
             Console.WriteLine($"  {Yellow}⚠ SKIP{Reset}  ConnectionType matches GetSystemConnectionTypes()  →  no local SDS2 installation found; skipping (not a failure)");
             Console.WriteLine();
@@ -45,8 +45,6 @@ internal static class ConnectionTypeTests
             Console.WriteLine($"         In ConnectionType enum but not reflected by the API: {string.Join(", ", extraInEnum)}");
 
         Console.WriteLine();
-        c = passed ? Green : Red;
-        sym = passed ? "✓" : "✗";
         Console.WriteLine($"{c}{sym} Results: {(passed ? 1 : 0)} passed, {(passed ? 0 : 1)} failed out of 1 tests.{Reset}");
         return passed ? 0 : 1;
     }

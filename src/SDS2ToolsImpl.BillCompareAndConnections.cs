@@ -158,7 +158,7 @@ internal sealed partial class SDS2ToolsImpl
 
         // IsMatch is true only when no difference of any kind was recorded, including major-mark
         // and one-sided entries.
-        BomModelComparisonResult result = new(
+        return new BomModelComparisonResult(
             MemberNumber: memberNumber,
             Piecemark: piecemark,
             DrawingTable: drawingHandle.Table,
@@ -180,8 +180,6 @@ internal sealed partial class SDS2ToolsImpl
             Differences: diffs,
             Skipped: false,
             SkipReason: null);
-
-        return result;
     }
 
     public static async Task<List<BomModelComparisonResult>> CompareBillOfMaterialToModel(
@@ -414,7 +412,7 @@ internal sealed partial class SDS2ToolsImpl
         {
             // Case-insensitive and sorted, so type names differing only by case collapse into one
             // entry.
-            SortedSet<string> conSystems = new(StringComparer.OrdinalIgnoreCase);
+            SortedSet<string> connectionTypes = new(StringComparer.OrdinalIgnoreCase);
             RequireCurrentJob();
             using (ReadOnlyTransaction t = new(currentJob!, writeExceptions: false))
             {
@@ -431,11 +429,11 @@ internal sealed partial class SDS2ToolsImpl
                     foreach (ConnectionComponent cc in member.GetComponents().OfType<ConnectionComponent>())
                     {
                         string? v = cc.DesignedSpecification?.GetType().Name.Replace("Specification", "");
-                        if (!string.IsNullOrEmpty(v)) conSystems.Add(v);
+                        if (!string.IsNullOrEmpty(v)) connectionTypes.Add(v);
                     }
                 }
             }
-            return new List<string>(conSystems);
+            return new List<string>(connectionTypes);
         });
     }
 
@@ -474,7 +472,6 @@ internal sealed partial class SDS2ToolsImpl
                     }
                 }
             }
-            List<MemberEndHandle> memberEndsPreview = new List<MemberEndHandle>();
             string resource = string.Empty;
             // A resource is stored only when at least one end matched. Otherwise the resource id
             // stays an empty string.
@@ -488,9 +485,8 @@ internal sealed partial class SDS2ToolsImpl
             // returned. The total count is always the full handle count, whatever the preview
             // size.
             int clamped = Math.Max(previewCount, 0);
-            memberEndsPreview = handles.Take(clamped).ToList();
-            MemberEndResource ret = new MemberEndResource(handles.Count, memberEndsPreview, resource);
-            return ret;
+            List<MemberEndHandle> memberEndsPreview = handles.Take(clamped).ToList();
+            return new MemberEndResource(handles.Count, memberEndsPreview, resource);
         });
     }
 
@@ -593,9 +589,9 @@ internal sealed partial class SDS2ToolsImpl
                 string type = comp.GetType().Name;
                 if (comp is ConnectionComponent conComp)
                 {
-                    string conType = conComp.DesignedSpecification?.GetType().Name.Replace("Specification", "") ?? string.Empty;
-                    string specType = conComp.InputSpecification?.GetType().Name.Replace("Specification", "") ?? string.Empty;
-                    components.Add(new ComponentSummaryData(i, type, conType, connectionComponentCount, specType, memberNumber));
+                    string designedSpecType = conComp.DesignedSpecification?.GetType().Name.Replace("Specification", "") ?? string.Empty;
+                    string inputSpecType = conComp.InputSpecification?.GetType().Name.Replace("Specification", "") ?? string.Empty;
+                    components.Add(new ComponentSummaryData(i, type, designedSpecType, connectionComponentCount, inputSpecType, memberNumber));
                     ++connectionComponentCount;
                 }
                 else

@@ -91,9 +91,8 @@ internal sealed partial class SDS2ToolsImpl
         {
             throw new McpProtocolException(columnValidationErrors[0].column + ": " + columnValidationErrors[0].error);
         }
-        IEnumerable<BoltHandle> boltsEnumerable = bolts;
         List<Dictionary<string, object?>> results = new List<Dictionary<string, object?>>();
-        foreach (BoltHandle boltHandle in boltsEnumerable)
+        foreach (BoltHandle boltHandle in bolts)
         {
             MemberHandle handle = new MemberHandle(boltHandle.MemberNumber);
             Member member = Member.Get(handle);
@@ -138,7 +137,7 @@ internal sealed partial class SDS2ToolsImpl
     {
         // Model access is marshalled onto the main thread. Resource lookups and checks also run
         // there, so they are ordered with other tool calls.
-        return await EnqueueOnMainThread((Func<List<Dictionary<string, object>>>)(() =>
+        return await EnqueueOnMainThread(() =>
         {
             if (string.IsNullOrWhiteSpace(boltHandlesResource))
             {
@@ -159,7 +158,7 @@ internal sealed partial class SDS2ToolsImpl
                 throw new McpProtocolException("Resource payload for " + boltHandlesResource + " is not a bolt handle list.");
             }
             return GetBoltSchedule(boltHandles, columns);
-        }));
+        });
     }
 
     /// <summary>
@@ -171,7 +170,7 @@ internal sealed partial class SDS2ToolsImpl
         [Description("Array of strings of bolt properties to get as columns, including instance and computed values. (e.g. column: 'Bolt.PositionType' or 'ToolBolt.DisplayMark().')")] IReadOnlyList<string> columns
     )
     {
-        return await EnqueueOnMainThread((Func<List<Dictionary<string, object>>>)(() =>
+        return await EnqueueOnMainThread(() =>
         {
             RequireCurrentJob();
             List<int> memberNumbers = ((!string.IsNullOrEmpty(memberNumbersResource))
@@ -179,7 +178,7 @@ internal sealed partial class SDS2ToolsImpl
                 : GatherAllMemberIds());
             List<BoltHandle> boltHandles = GatherBoltHandlesFromMembers(memberNumbers);
             return GetBoltSchedule(boltHandles, columns);
-        }));
+        });
     }
 
     /// <summary>
@@ -191,7 +190,7 @@ internal sealed partial class SDS2ToolsImpl
         [Description("Number of bolt handles preview to return inline back. Default should be 0.")] int previewCount
     )
     {
-        return await EnqueueOnMainThread((Func<BoltHandleResource>)(() =>
+        return await EnqueueOnMainThread(() =>
         {
             RequireCurrentJob();
             if (string.IsNullOrWhiteSpace(memberNumbersResource))
@@ -201,9 +200,9 @@ internal sealed partial class SDS2ToolsImpl
             List<BoltHandle> boltHandles;
             // The transaction covers only the lookup and gathering. Storing the result happens
             // after it is disposed.
-            using (ReadOnlyTransaction ignored = new ReadOnlyTransaction(currentJob, false))
+            using (ReadOnlyTransaction tx = new ReadOnlyTransaction(currentJob, false))
             {
-                ignored.RefreshTable(Table.ModelBoltsOfMembers);
+                tx.RefreshTable(Table.ModelBoltsOfMembers);
                 if (!storedResources.TryGetValue(memberNumbersResource, out var resource))
                 {
                     throw new McpProtocolException($"Resource {memberNumbersResource} not found.");
@@ -230,7 +229,7 @@ internal sealed partial class SDS2ToolsImpl
             int safePreviewCount = Math.Max(previewCount, 0);
             List<BoltHandle> preview = boltHandles.Take(safePreviewCount).ToList();
             return new BoltHandleResource(boltHandles.Count, preview, boltHandlesResourceUri);
-        }));
+        });
     }
 
     /// <summary>
@@ -241,7 +240,7 @@ internal sealed partial class SDS2ToolsImpl
     private static bool TryGetBoltWeight(Bolt bolt, out double weight)
     {
         weight = 0.0;
-        PropertyInfo? prop = ((object)bolt).GetType().GetProperty("Weight", BindingFlags.Instance | BindingFlags.Public);
+        PropertyInfo? prop = bolt.GetType().GetProperty("Weight", BindingFlags.Instance | BindingFlags.Public);
         if (prop == null)
         {
             return false;
@@ -286,7 +285,7 @@ internal sealed partial class SDS2ToolsImpl
         [Description("URI to a resource of bolt handles. (ex. 'sds2://bolt-handle-list/64cd05c62c6e40c1b080f4432cf50618')")] string boltHandlesResource
     )
     {
-        return await EnqueueOnMainThread((Func<BoltWeightSummaryCompact>)(() =>
+        return await EnqueueOnMainThread(() =>
         {
             RequireCurrentJob();
             if (string.IsNullOrWhiteSpace(boltHandlesResource))
@@ -295,9 +294,9 @@ internal sealed partial class SDS2ToolsImpl
             }
             List<BoltWeightItem> items = new List<BoltWeightItem>();
             double totalWeight = 0.0;
-            using (ReadOnlyTransaction ignored = new ReadOnlyTransaction(currentJob, false))
+            using (ReadOnlyTransaction tx = new ReadOnlyTransaction(currentJob, false))
             {
-                ignored.RefreshTable(Table.ModelBoltsOfMembers);
+                tx.RefreshTable(Table.ModelBoltsOfMembers);
                 if (!storedResources.TryGetValue(boltHandlesResource, out var resource))
                 {
                     throw new McpProtocolException($"Resource {boltHandlesResource} not found.");
@@ -342,7 +341,7 @@ internal sealed partial class SDS2ToolsImpl
                 ["InputResourceUri"] = boltHandlesResource
             });
             return new BoltWeightSummaryCompact(totalWeight, items.Count, boltWeightItemsResource);
-        }));
+        });
     }
 
     /// <summary>
@@ -354,14 +353,14 @@ internal sealed partial class SDS2ToolsImpl
         [Description("Number of bolt handles preview to return inline back. Default should be 0.")] int previewCount
     )
     {
-        return await EnqueueOnMainThread((Func<BoltHandleResource>)(() =>
+        return await EnqueueOnMainThread(() =>
         {
             // The metadata is empty because no input resource exists to record.
             string rid = StoreResource("bolt-handle-list", boltHandles, boltHandles.Count, new Dictionary<string, object?>());
             int safePreviewCount = Math.Max(previewCount, 0);
             List<BoltHandle> preview = boltHandles.Take(safePreviewCount).ToList();
             return new BoltHandleResource(boltHandles.Count, preview, rid);
-        }));
+        });
     }
 
     /// <summary>
@@ -486,8 +485,7 @@ internal sealed partial class SDS2ToolsImpl
             throw new McpProtocolException(columnValidationErrors[0].column + ": " + columnValidationErrors[0].error);
         }
         List<Dictionary<string, object?>> results = new List<Dictionary<string, object?>>();
-        IEnumerable<WeldHandle> weldsEnumerable = welds;
-        foreach (WeldHandle weldHandle in weldsEnumerable)
+        foreach (WeldHandle weldHandle in welds)
         {
             MemberHandle handle = new MemberHandle(weldHandle.MemberNumber);
             Member member = Member.Get(handle);
@@ -527,7 +525,7 @@ internal sealed partial class SDS2ToolsImpl
         [Description("Array of strings of weld properties to get as columns, including instance and computed values. (e.g. column: 'Weld.IsFieldWeld' or 'Weld.IsAutoCalc().')")] IReadOnlyList<string> columns
     )
     {
-        return await EnqueueOnMainThread((Func<List<Dictionary<string, object>>>)(() =>
+        return await EnqueueOnMainThread(() =>
         {
             if (string.IsNullOrWhiteSpace(weldHandlesResource))
             {
@@ -546,7 +544,7 @@ internal sealed partial class SDS2ToolsImpl
                 throw new McpProtocolException("Resource payload for " + weldHandlesResource + " is not a weld handle list.");
             }
             return GetWeldSchedule(weldHandles, columns);
-        }));
+        });
     }
 
     /// <summary>
@@ -558,7 +556,7 @@ internal sealed partial class SDS2ToolsImpl
         [Description("Array of strings of weld properties to get as columns, including instance and computed values. (e.g. column: 'Weld.IsFieldWeld' or 'Weld.IsAutoCalc().')")] IReadOnlyList<string> columns
     )
     {
-        return await EnqueueOnMainThread((Func<List<Dictionary<string, object>>>)(() =>
+        return await EnqueueOnMainThread(() =>
         {
             // The empty list is always replaced by one of the branches below.
             List<int> memberNumbers = new List<int>();
@@ -584,7 +582,7 @@ internal sealed partial class SDS2ToolsImpl
             }
             List<WeldHandle> weldHandles = GatherWeldHandlesFromMembers(memberNumbers);
             return GetWeldSchedule(weldHandles, columns);
-        }));
+        });
     }
 
     public static async Task<WeldHandleResource> GetWeldHandlesFromMembers(
@@ -592,7 +590,7 @@ internal sealed partial class SDS2ToolsImpl
         [Description("Number of weld handles preview to return inline back. Default should be 0.")] int previewCount
     )
     {
-        return await EnqueueOnMainThread((Func<WeldHandleResource>)(() =>
+        return await EnqueueOnMainThread(() =>
         {
             RequireCurrentJob();
             if (string.IsNullOrWhiteSpace(memberNumbersResource))
@@ -600,9 +598,9 @@ internal sealed partial class SDS2ToolsImpl
                 throw new McpProtocolException("URI to a resource of member numbers is required.");
             }
             List<WeldHandle> weldHandles;
-            using (ReadOnlyTransaction ignored = new ReadOnlyTransaction(currentJob, false))
+            using (ReadOnlyTransaction tx = new ReadOnlyTransaction(currentJob, false))
             {
-                ignored.RefreshTable(Table.ModelBoltsOfMembers);
+                tx.RefreshTable(Table.ModelBoltsOfMembers);
                 if (!storedResources.TryGetValue(memberNumbersResource, out var resource))
                 {
                     throw new McpProtocolException($"Resource {memberNumbersResource} not found.");
@@ -624,7 +622,7 @@ internal sealed partial class SDS2ToolsImpl
             int safePreviewCount = Math.Max(previewCount, 0);
             List<WeldHandle> preview = weldHandles.Take(safePreviewCount).ToList();
             return new WeldHandleResource(weldHandles.Count, preview, weldHandlesResourceUri);
-        }));
+        });
     }
 
     public static async Task<WeldHandleResource> StoreWeldHandles(
@@ -632,13 +630,13 @@ internal sealed partial class SDS2ToolsImpl
         [Description("Number of weld handles preview to return inline back. Default should be 0.")] int previewCount
     )
     {
-        return await EnqueueOnMainThread((Func<WeldHandleResource>)(() =>
+        return await EnqueueOnMainThread(() =>
         {
             string rid = StoreResource("weld-handle-list", weldHandles, weldHandles.Count, new Dictionary<string, object?>());
             int safePreviewCount = Math.Max(previewCount, 0);
             List<WeldHandle> preview = weldHandles.Take(safePreviewCount).ToList();
             return new WeldHandleResource(weldHandles.Count, preview, rid);
-        }));
+        });
     }
 
     /// <summary>
@@ -676,11 +674,11 @@ internal sealed partial class SDS2ToolsImpl
                     // Property names are matched exactly, including case. An element missing any
                     // of the three properties, or holding a value that is not an Int32, is
                     // skipped.
-                    if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("memberNumber", out var mn) && item.TryGetProperty("materialIndex", out var mi) && item.TryGetProperty("holeGroupIndex", out var i))
+                    if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("memberNumber", out var memberEl) && item.TryGetProperty("materialIndex", out var materialEl) && item.TryGetProperty("holeGroupIndex", out var groupEl))
                     {
-                        if (mn.TryGetInt32(out int memberNumber) && mi.TryGetInt32(out int mIdx) && i.TryGetInt32(out int gi))
+                        if (memberEl.TryGetInt32(out int memberNumber) && materialEl.TryGetInt32(out int materialIndex) && groupEl.TryGetInt32(out int holeGroupIndex))
                         {
-                            result.Add(new HoleGroupHandle(memberNumber, mIdx, gi));
+                            result.Add(new HoleGroupHandle(memberNumber, materialIndex, holeGroupIndex));
                         }
                     }
                 }

@@ -27,16 +27,15 @@ using ModelContextProtocol.Client;
 namespace sds2_mcp;
 internal sealed partial class SDS2ToolsImpl
 {
-    ////// schedule stuff
     private (string, object?) EvalHoleScheduleColumn(int memberNum, int matIndex, int holeIndex, string column)
     {
-        var columnEx = column.Trim();
+        var trimmedColumn = column.Trim();
 
         // bare shorthand tool syntax like "Hole.Area()" has no value for holes
-        if (columnEx.EndsWith("()", StringComparison.Ordinal))
-            return (columnEx, "[no computed values available for holes]");
+        if (trimmedColumn.EndsWith("()", StringComparison.Ordinal))
+            return (trimmedColumn, "[no computed values available for holes]");
 
-        string expression = columnEx;
+        string expression = trimmedColumn;
         // Only the first matching prefix is stripped, so the order of _namespaceStripPrefixes
         // decides which prefix wins when more than one matches.
         foreach (var prefix in _namespaceStripPrefixes)
@@ -58,11 +57,11 @@ internal sealed partial class SDS2ToolsImpl
         if (segments[0] != "Hole")
             return (expression, "[only Hole.* paths supported]");
 
-        string holeExpressionEx = string.Join(".", segments.Skip(1));
+        string header = string.Join(".", segments.Skip(1));
         // Example: member 12, material 0, hole 3 with column "Hole.Diameter" gives the eval path
         // "Hole(12,0,3).Diameter", while the expression passed alongside is just "Diameter".
         string evalPath = $"Hole({memberNum},{matIndex},{holeIndex})." + string.Join(".", segments.Skip(1));
-        return EvalScheduleColumnValue(holeExpressionEx, evalPath);
+        return EvalScheduleColumnValue(header, evalPath);
     }
     private static List<Dictionary<string, object?>> GenerateHoleSchedule(
         List<HoleHandle> holes,
@@ -71,8 +70,8 @@ internal sealed partial class SDS2ToolsImpl
         RequireCurrentJob();
         // The read-only transaction must stay open for the whole loop below, because every
         // Member.Get and Hole.Get call runs inside it.
-        using var ttx = new ReadOnlyTransaction(currentJob!, false);
-        ttx.RefreshTable(Table.Member);
+        using var tx = new ReadOnlyTransaction(currentJob!, false);
+        tx.RefreshTable(Table.Member);
 
         // Validate columns against a sample hole (optional)
         HoleHandle? sampleHoleHandle = holes.Count > 0 ? holes[0] : null;
@@ -81,11 +80,11 @@ internal sealed partial class SDS2ToolsImpl
         Hole? sampleHole = null;
         if (sampleHoleHandle is not null)
         {
-            var sampleMh = new DesignData.SDS2.Database.MaterialHandle(
+            var sampleMaterialHandle = new DesignData.SDS2.Database.MaterialHandle(
                 new MemberHandle(sampleHoleHandle.MemberNumber),
                 sampleHoleHandle.MaterialIndex);
-            var sampleHoleHandleData = new DesignData.SDS2.Database.HoleHandle(sampleMh, sampleHoleHandle.HoleIndex);
-            sampleHole = Hole.Get(sampleHoleHandleData);
+            var sampleDatabaseHoleHandle = new DesignData.SDS2.Database.HoleHandle(sampleMaterialHandle, sampleHoleHandle.HoleIndex);
+            sampleHole = Hole.Get(sampleDatabaseHoleHandle);
         }
 
         // Validate all columns
@@ -126,8 +125,8 @@ internal sealed partial class SDS2ToolsImpl
                     $"Hole index {h.HoleIndex} out of range for material {h.MaterialIndex} on member {h.MemberNumber}");
             }
 
-            var holeHandleCore = new DesignData.SDS2.Database.MaterialHandle(memberHandle, h.MaterialIndex);
-            var holeHandle = new DesignData.SDS2.Database.HoleHandle(holeHandleCore, h.HoleIndex);
+            var materialHandle = new DesignData.SDS2.Database.MaterialHandle(memberHandle, h.MaterialIndex);
+            var holeHandle = new DesignData.SDS2.Database.HoleHandle(materialHandle, h.HoleIndex);
             var holeObj = Hole.Get(holeHandle);
             if (holeObj is null)
                 throw new McpProtocolException(
@@ -192,8 +191,8 @@ internal sealed partial class SDS2ToolsImpl
     private static List<HoleHandle> GetHoleHandlesFromMemberIdsResource(string memberNumbersResource)
     {
         RequireCurrentJob();
-        using var ttx = new ReadOnlyTransaction(currentJob!, false);
-        ttx.RefreshTable(Table.Member);
+        using var tx = new ReadOnlyTransaction(currentJob!, false);
+        tx.RefreshTable(Table.Member);
 
         IEnumerable<int> memberNumbers;
         if (!string.IsNullOrWhiteSpace(memberNumbersResource))
@@ -251,8 +250,8 @@ internal sealed partial class SDS2ToolsImpl
     private static List<HoleGroupHandle> GetHoleGroupHandlesFromMemberIdsResource(string memberNumbersResource)
     {
         RequireCurrentJob();
-        using var ttx = new ReadOnlyTransaction(currentJob!, false);
-        ttx.RefreshTable(Table.Member);
+        using var tx = new ReadOnlyTransaction(currentJob!, false);
+        tx.RefreshTable(Table.Member);
 
         IEnumerable<int> memberNumbers;
         if (!string.IsNullOrWhiteSpace(memberNumbersResource))
@@ -361,21 +360,20 @@ internal sealed partial class SDS2ToolsImpl
     {
         return await EnqueueOnMainThread(() =>
         {
-            var handles = GetHoleHandlesFromMemberIdsResource(memberNumbersResource);
-            return GenerateHoleSchedule(handles, columns);
+            return GenerateHoleSchedule(GetHoleHandlesFromMemberIdsResource(memberNumbersResource), columns);
         });
     }
 
 
     private static string? ValidateHoleGroupScheduleColumn(string column, object? sampleRoot = null)
     {
-        string columnEx = column.Trim();
+        string trimmedColumn = column.Trim();
         // Unlike the eval path, validation turns shorthand into an error message, so the request
         // is rejected before any rows are built.
-        if (columnEx.EndsWith("()", StringComparison.Ordinal))
-            return $"Unknown tool shorthand '{columnEx}'. No computed values are available for hole groups.";
+        if (trimmedColumn.EndsWith("()", StringComparison.Ordinal))
+            return $"Unknown tool shorthand '{trimmedColumn}'. No computed values are available for hole groups.";
 
-        string expression = columnEx;
+        string expression = trimmedColumn;
         foreach (var prefix in _namespaceStripPrefixes)
         {
             if (expression.StartsWith(prefix, StringComparison.Ordinal))
@@ -396,11 +394,11 @@ internal sealed partial class SDS2ToolsImpl
     }
     private (string, object?) EvalHoleGroupScheduleColumn(int memberNum, int matIndex, int groupIndex, string column)
     {
-        string columnEx = column.Trim();
-        if (columnEx.EndsWith("()", StringComparison.Ordinal))
-            return (columnEx, "[no computed values available for hole groups]");
+        string trimmedColumn = column.Trim();
+        if (trimmedColumn.EndsWith("()", StringComparison.Ordinal))
+            return (trimmedColumn, "[no computed values available for hole groups]");
 
-        string expression = columnEx;
+        string expression = trimmedColumn;
         foreach (var prefix in _namespaceStripPrefixes)
         {
             if (expression.StartsWith(prefix, StringComparison.Ordinal))
@@ -416,11 +414,11 @@ internal sealed partial class SDS2ToolsImpl
         if (segments[0] != "HoleGroup")
             return (expression, "[only HoleGroup.* paths supported]");
 
-        string holeExpressionEx = string.Join(".", segments.Skip(1));
+        string header = string.Join(".", segments.Skip(1));
         // Example: member 5, material 1, group 2 with column "HoleGroup.Diameter" gives the eval
         // path "HoleGroup(5,1,2).Diameter".
         string evalPath = $"HoleGroup({memberNum},{matIndex},{groupIndex})." + string.Join(".", segments.Skip(1));
-        return EvalScheduleColumnValue(holeExpressionEx, evalPath);
+        return EvalScheduleColumnValue(header, evalPath);
     }
     public static async Task<List<Dictionary<string, object?>>> GetHoleGroupSchedule(
         [Description("URI to a resource of hole group handles")]
@@ -433,17 +431,17 @@ internal sealed partial class SDS2ToolsImpl
             RequireCurrentJob();
             // This transaction also covers GetHoleGroupListFromResource and every lookup in the
             // loop, so it has to be opened first.
-            using var ttx = new ReadOnlyTransaction(currentJob!, false);
-            ttx.RefreshTable(Table.Member);
+            using var tx = new ReadOnlyTransaction(currentJob!, false);
+            tx.RefreshTable(Table.Member);
 
             var groups = GetHoleGroupListFromResource(holeGroupsResource);
             var sampleGroupHandle = groups.Count > 0 ? groups[0] : null;
             HoleGroup? sampleGroup = null;
             if (sampleGroupHandle is not null)
             {
-                var msh = new MemberHandle(sampleGroupHandle.MemberNumber);
-                var mssh = new DesignData.SDS2.Database.MaterialHandle(msh, sampleGroupHandle.MaterialIndex);
-                sampleGroup = HoleGroup.Get(new DesignData.SDS2.Database.HoleGroupHandle(mssh, sampleGroupHandle.HoleGroupIndex));
+                var sampleMemberHandle = new MemberHandle(sampleGroupHandle.MemberNumber);
+                var sampleMaterialHandle = new DesignData.SDS2.Database.MaterialHandle(sampleMemberHandle, sampleGroupHandle.MaterialIndex);
+                sampleGroup = HoleGroup.Get(new DesignData.SDS2.Database.HoleGroupHandle(sampleMaterialHandle, sampleGroupHandle.HoleGroupIndex));
             }
 
             var badColumns = columns

@@ -337,11 +337,11 @@ internal sealed partial class SDS2ToolsImpl
             return (stripped, "[only Material.* paths supported]");
         }
 
-        string relative = string.Join(".", pieces.Skip(1));
-        // The label identifies the material in messages. For example, member 12, index 3 and
+        string header = string.Join(".", pieces.Skip(1));
+        // The expression names the material. For example, member 12, index 3 and
         // column "Material.Piecemark" give "Material(12,3).Piecemark".
-        string label = $"Material({memberNum},{matIndex})." + string.Join(".", pieces.Skip(1));
-        return EvalScheduleColumnValue(relative, label);
+        string expression = $"Material({memberNum},{matIndex})." + string.Join(".", pieces.Skip(1));
+        return EvalScheduleColumnValue(header, expression);
     }
 
     private static List<Dictionary<string, object?>> GetMaterialSchedule(
@@ -356,17 +356,17 @@ internal sealed partial class SDS2ToolsImpl
         tx.RefreshTable(TableName.Material);
 
         // Validate columns using a sample material before evaluating per item errors.
-        MaterialHandle? firstMaterial = materials.Count > 0 ? materials[0] : null;
+        MaterialHandle? firstMaterialHandle = materials.Count > 0 ? materials[0] : null;
         // The sample comes from the first handle only. It stays null when the list is empty, the
         // member is missing or the index is out of range, and validation then falls back to
         // type-only checks.
         Material? sampleMaterial = null;
-        if (firstMaterial is not null)
+        if (firstMaterialHandle is not null)
         {
-            var member = Member.Get(new MemberHandle(firstMaterial.MemberNumber));
+            var member = Member.Get(new MemberHandle(firstMaterialHandle.MemberNumber));
             var list = member?.GetMaterial();
-            if (list is not null && firstMaterial.MaterialIndex >= 0 && firstMaterial.MaterialIndex < list.Count)
-                sampleMaterial = list[firstMaterial.MaterialIndex];
+            if (list is not null && firstMaterialHandle.MaterialIndex >= 0 && firstMaterialHandle.MaterialIndex < list.Count)
+                sampleMaterial = list[firstMaterialHandle.MaterialIndex];
         }
 
         // Every column is validated before any row is built, so a bad column fails the whole call
@@ -538,7 +538,7 @@ internal sealed partial class SDS2ToolsImpl
                 throw new McpProtocolException("URI to a resource of member numbers is required.");
             }
 
-            List<MaterialHandle> handlesArr;
+            List<MaterialHandle> materialHandles;
             // The resource checks run inside the transaction. A thrown exception still disposes it
             // through the using block.
             using (var tx = new ReadOnlyTransaction(currentJob!, writeExceptions: false))
@@ -560,22 +560,22 @@ internal sealed partial class SDS2ToolsImpl
                     throw new McpProtocolException($"Resource payload for {memberNumbersResource} is not a member number list.");
                 }
 
-                handlesArr = GatherMaterialHandlesFromMembers(memberIds);
+                materialHandles = GatherMaterialHandlesFromMembers(memberIds);
             }
 
             // The stored resource records its source URI, so the material list can be traced back
             // to the member list it came from.
             var uri = StoreResource(
                 kind: "material-handle-list",
-                payload: handlesArr,
-                itemCount: handlesArr.Count,
+                payload: materialHandles,
+                itemCount: materialHandles.Count,
                 new Dictionary<string, object?> { ["InputResourceUri"] = memberNumbersResource });
 
             // A negative previewCount is treated as 0. The stored resource always holds the full
             // list, whatever the preview size.
             int preview = Math.Max(previewCount, 0);
-            var preview_items = handlesArr.Take(preview).ToList();
-            return new MaterialHandleResource(handlesArr.Count, preview_items, uri);
+            var preview_items = materialHandles.Take(preview).ToList();
+            return new MaterialHandleResource(materialHandles.Count, preview_items, uri);
         });
     }
 
@@ -764,10 +764,10 @@ internal sealed partial class SDS2ToolsImpl
             return (stripped, "[only Bolt.* paths supported]");
         }
 
-        string relative = string.Join(".", pieces.Skip(1));
-        // The label follows the same pattern as for materials. For example, member 5, bolt 2 and
+        string header = string.Join(".", pieces.Skip(1));
+        // The expression follows the same pattern as for materials. For example, member 5, bolt 2 and
         // "Bolt.Diameter" give "Bolt(5,2).Diameter".
-        string label = $"Bolt({memberNum},{boltIndex})." + string.Join(".", pieces.Skip(1));
-        return EvalScheduleColumnValue(relative, label);
+        string expression = $"Bolt({memberNum},{boltIndex})." + string.Join(".", pieces.Skip(1));
+        return EvalScheduleColumnValue(header, expression);
     }
 }
