@@ -61,12 +61,12 @@ namespace sds2_mcp
                                 p1, p2,
                                 minX, minY, minZ,
                                 maxX, maxY, maxZ,
-                                0.0001)
+                                GeometryUtils.Geometry.DefaultTolerance)
                             : GeometryUtils.Geometry.SegmentInBox(
                                 p1, p2,
                                 minX, minY, minZ,
                                 maxX, maxY, maxZ,
-                                0.0001);
+                                GeometryUtils.Geometry.DefaultTolerance);
 
                         // Results are member handle indexes, in the order the job lists its
                         // members.
@@ -75,7 +75,7 @@ namespace sds2_mcp
                     }
                 }
 
-                var resourceUri = StoreResource(
+                return StoreResource(
                     kind: "member-id-list",
                     payload: results,
                     itemCount: results.Count,
@@ -89,8 +89,6 @@ namespace sds2_mcp
                         ["MaxZ"] = maxZ,
                         ["IncludeCrossing"] = includeCrossing
                     });
-
-                return resourceUri;
             });
         }
     }

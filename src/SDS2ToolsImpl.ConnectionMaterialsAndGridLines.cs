@@ -26,11 +26,11 @@ sealed internal partial class SDS2ToolsImpl
             Material? sampleMaterial = null;
 #pragma warning disable CS8600
 #pragma warning disable CS8602
-            foreach (var (_, _, _, mats) in matches)
+            foreach (var (_, _, _, refs) in matches)
             {
                 // Only the first handle of each match is tried. The sample is the first one that
                 // still resolves, and it stays null if none does.
-                var refHandle = mats.Materials.FirstOrDefault();
+                var refHandle = refs.Materials.FirstOrDefault();
                 if (refHandle == null) continue;
                 var m = Member.Get(new MemberHandle(refHandle.MemberNumber));
                 var list = m?.GetMaterial();
@@ -49,9 +49,9 @@ sealed internal partial class SDS2ToolsImpl
             Bolt? sampleBolt = null;
 #pragma warning disable CS8600
 #pragma warning disable CS8602
-            foreach (var (_, _, _, bolts) in matches)
+            foreach (var (_, _, _, refs) in matches)
             {
-                var h = bolts.Bolts.FirstOrDefault();
+                var h = refs.Bolts.FirstOrDefault();
                 if (h == null) continue;
                 var m = Member.Get(new MemberHandle(h.MemberNumber));
                 var list = m?.GetBolts();
@@ -69,9 +69,9 @@ sealed internal partial class SDS2ToolsImpl
             Weld? sampleWeld = null;
 #pragma warning disable CS8600
 #pragma warning disable CS8602
-            foreach (var (_, _, _, welds) in matches)
+            foreach (var (_, _, _, refs) in matches)
             {
-                var h = welds.Welds.FirstOrDefault();
+                var h = refs.Welds.FirstOrDefault();
                 if (h == null) continue;
                 var m = Member.Get(new MemberHandle(h.MemberNumber));
                 var list = m?.GetWelds();
@@ -273,7 +273,7 @@ sealed internal partial class SDS2ToolsImpl
     }
     // end GroupScheduleRows
 
-    private GridLineData? _GetGridLine(string name)
+    private GridLineData? FindGridLine(string name)
     {
         // No open job gives null, the same result as an unknown name.
         if (currentJob == null) return null;
@@ -310,12 +310,12 @@ sealed internal partial class SDS2ToolsImpl
         }
         return null;
     }
-    // end GetGridLine
+    // end FindGridLine
 
     public static async Task<GridLineData?> GetGridLine(string name)
     {
         Task<GridLineData?> t = new Task<GridLineData?>(() => {
-            return Instance!._GetGridLine(name);});
+            return Instance!.FindGridLine(name);});
         lock (Instance!.todo) Instance.todo.Enqueue(t);
         return await t;
     }

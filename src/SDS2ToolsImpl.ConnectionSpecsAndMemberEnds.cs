@@ -25,43 +25,43 @@ namespace sds2_mcp
             List<MaterialHandle> materials = new();
             foreach (Material draftMaterial in created.Materials)
             {
-                int tableIndex = draftMaterial.Handle.Member.Index;
+                int memberNumber = draftMaterial.Handle.Member.Index;
                 // A draft item without a Guid cannot be matched to a persistent item and is
                 // skipped.
                 if (draftMaterial.Handle.Guid is Guid guid)
                 {
-                    (Guid Guid, int Id) persistent = GetMemberMaterialIds(tableIndex, ref cache).FirstOrDefault(x => x.Guid == guid);
+                    (Guid Guid, int Id) persistent = GetMemberMaterialIds(memberNumber, ref cache).FirstOrDefault(x => x.Guid == guid);
                     // A default tuple (empty Guid, zero id) is what FirstOrDefault returns when no
                     // persistent item matches, so an item is kept only when the lookup found
                     // something; a created item with no persistent match is silently dropped.
                     if (persistent.Guid != Guid.Empty || persistent.Id != 0)
-                        materials.Add(new MaterialHandle(tableIndex, persistent.Id));
+                        materials.Add(new MaterialHandle(memberNumber, persistent.Id));
                 }
             }
 
             List<BoltHandle> bolts = new();
             foreach (Bolt draftBolt in created.Bolts)
             {
-                int draftBoltIndex = draftBolt.Handle.Member.Index;
+                int memberNumber = draftBolt.Handle.Member.Index;
                 // Bolts read the Guid from the bolt itself rather than from its handle, unlike
                 // materials.
                 if (draftBolt.Guid is Guid guid)
                 {
-                    (Guid Guid, int Id) persistent = GetMemberBoltIds(draftBoltIndex, ref cache).FirstOrDefault(x => x.Guid == guid);
+                    (Guid Guid, int Id) persistent = GetMemberBoltIds(memberNumber, ref cache).FirstOrDefault(x => x.Guid == guid);
                     if (persistent.Guid != Guid.Empty || persistent.Id != 0)
-                        bolts.Add(new BoltHandle(draftBoltIndex, persistent.Id));
+                        bolts.Add(new BoltHandle(memberNumber, persistent.Id));
                 }
             }
 
             List<WeldHandle> welds = new();
             foreach (Weld draftWeld in created.Welds)
             {
-                int draftWeldIndex = draftWeld.Handle.Member.Index;
+                int memberNumber = draftWeld.Handle.Member.Index;
                 if (draftWeld.Guid is Guid guid)
                 {
-                    (Guid Guid, int Id) persistent = GetMemberWeldIds(draftWeldIndex, ref cache).FirstOrDefault(x => x.Guid == guid);
+                    (Guid Guid, int Id) persistent = GetMemberWeldIds(memberNumber, ref cache).FirstOrDefault(x => x.Guid == guid);
                     if (persistent.Guid != Guid.Empty || persistent.Id != 0)
-                        welds.Add(new WeldHandle(draftWeldIndex, persistent.Id));
+                        welds.Add(new WeldHandle(memberNumber, persistent.Id));
                 }
             }
 

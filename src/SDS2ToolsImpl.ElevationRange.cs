@@ -47,13 +47,13 @@ public static async Task<string> GetMemberIdsInElevationRange(
                 
                 // The 0.0001 tolerance is passed on so ends lying exactly on minZ or maxZ can
                 // still count.
-                if (Geometry.SegmentInElevation(startPoint, endPoint, minZ, maxZ, 0.0001))
+                if (Geometry.SegmentInElevation(startPoint, endPoint, minZ, maxZ, Geometry.DefaultTolerance))
                     memberIdsInRange.Add(memberHandle.Index);
             }
         }
         
         // The range is kept as metadata so the stored list can be traced to its query.
-        var response = StoreResource(
+        return StoreResource(
             "member-id-list",
             memberIdsInRange,
             memberIdsInRange.Count,
@@ -62,7 +62,5 @@ public static async Task<string> GetMemberIdsInElevationRange(
                 ["MinZ"] = minZ,
                 ["MaxZ"] = maxZ
             });
-        
-        return response;
     });
 }

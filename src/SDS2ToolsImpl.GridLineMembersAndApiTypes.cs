@@ -83,13 +83,13 @@ internal sealed partial class SDS2ToolsImpl
                 // Members without both end locations have no segment to test and are skipped.
                 if (leftLoc == null || rightLoc == null) continue;
 
-                Point3DData ls = new((double)leftLoc.X, (double)leftLoc.Y, (double)leftLoc.Z);
-                Point3DData rs = new((double)rightLoc.X, (double)rightLoc.Y, (double)rightLoc.Z);
+                Point3DData leftPoint = new((double)leftLoc.X, (double)leftLoc.Y, (double)leftLoc.Z);
+                Point3DData rightPoint = new((double)rightLoc.X, (double)rightLoc.Y, (double)rightLoc.Z);
 
                 // The 0.0001 tolerance absorbs floating-point noise from the decimal-to-double
                 // conversion above; an exact test would drop members that are visually on the
                 // plane.
-                var onPlane = GeometryUtils.Geometry.SegmentOnPlane(ls, rs, plane, 0.0001);
+                var onPlane = GeometryUtils.Geometry.SegmentOnPlane(leftPoint, rightPoint, plane, GeometryUtils.Geometry.DefaultTolerance);
                 if (!onPlane) continue;
 
                 // Range check for finite gridlines
@@ -99,14 +99,14 @@ internal sealed partial class SDS2ToolsImpl
                     // with the offset from the origin, giving 2D coordinates comparable with
                     // ViewBounds2D. For example, an endpoint 3 units along XAxis and 0 along YAxis
                     // from the origin gives U = 3, V = 0.
-                    var leftProjU = (ls.X - cOx) * xAx + (ls.Y - cOy) * xAy + (ls.Z - cOz) * xAz;
-                    var leftProjV = (ls.X - cOx) * yAx + (ls.Y - cOy) * yAy + (ls.Z - cOz) * yAz;
-                    var rightProjU = (rs.X - cOx) * xAx + (rs.Y - cOy) * xAy + (rs.Z - cOz) * xAz;
-                    var rightProjV = (rs.X - cOx) * yAx + (rs.Y - cOy) * yAy + (rs.Z - cOz) * yAz;
+                    var leftProjU = (leftPoint.X - cOx) * xAx + (leftPoint.Y - cOy) * xAy + (leftPoint.Z - cOz) * xAz;
+                    var leftProjV = (leftPoint.X - cOx) * yAx + (leftPoint.Y - cOy) * yAy + (leftPoint.Z - cOz) * yAz;
+                    var rightProjU = (rightPoint.X - cOx) * xAx + (rightPoint.Y - cOy) * xAy + (rightPoint.Z - cOz) * xAz;
+                    var rightProjV = (rightPoint.X - cOx) * yAx + (rightPoint.Y - cOy) * yAy + (rightPoint.Z - cOz) * yAz;
 
                     // This bound tolerance matches the plane tolerance, so a point exactly on a
                     // bounds edge is still counted as inside.
-                    const double bt = 0.0001;
+                    const double bt = GeometryUtils.Geometry.DefaultTolerance;
                     var leftInBounds = FloatMathUtils.FloatMath.Fge(leftProjU, vb.MinX, bt) && FloatMathUtils.FloatMath.Fle(leftProjU, vb.MaxX, bt)
                         && FloatMathUtils.FloatMath.Fge(leftProjV, vb.MinY, bt) && FloatMathUtils.FloatMath.Fle(leftProjV, vb.MaxY, bt);
                     var rightInBounds = FloatMathUtils.FloatMath.Fge(rightProjU, vb.MinX, bt) && FloatMathUtils.FloatMath.Fle(rightProjU, vb.MaxX, bt)
@@ -119,18 +119,16 @@ internal sealed partial class SDS2ToolsImpl
 
                 // Only the table index is stored. Clients page through the list and resolve
                 // members by index later.
-                resultIndices.Add(((TableIndexHandle)mHandle).Index);
+                resultIndices.Add(mHandle.Index);
             }
 
             // An empty list is still stored and returned as a handle, with a count of zero.
-            var handle = StoreResource(
+            return StoreResource(
                 "member-id-list",
                 resultIndices,
                 resultIndices.Count,
                 new Dictionary<string, object?> { ["GridlineName"] = gridlineName }
             );
-
-            return handle;
          }
         );
     }
@@ -322,8 +320,7 @@ internal sealed partial class SDS2ToolsImpl
                 {
                     // Serialization still runs inside the transaction, because getters on engine
                     // objects may read the database.
-                    var json = System.Text.Json.JsonSerializer.Serialize(result, options);
-                    return json;
+                    return System.Text.Json.JsonSerializer.Serialize(result, options);
                 }
                 catch (System.Text.Json.JsonException)
                 {

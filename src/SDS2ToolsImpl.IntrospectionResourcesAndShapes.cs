@@ -88,10 +88,10 @@ internal sealed partial class SDS2ToolsImpl
             else
             {
                 // Check for a PythonObject property that is a DynamicPython.
-                var pyField = obj.GetType().GetProperties()
+                var pythonObjectProperty = obj.GetType().GetProperties()
                     .Where(p => p.Name == "PythonObject")
                     .FirstOrDefault();
-                if (pyField?.GetValue(obj) is DynamicPython pyObj)
+                if (pythonObjectProperty?.GetValue(obj) is DynamicPython pyObj)
                 {
                     var attrNames = pyObj.ListAttributeNames();
                     // When the nested Python object exposes no names, nothing is added, unlike the
@@ -243,11 +243,11 @@ internal sealed partial class SDS2ToolsImpl
                 throw new McpProtocolException("sectionSize is required.");
             }
 
-            MaterialFile material = MaterialFile.Get();
+            MaterialFile materialFile = MaterialFile.Get();
             Shape shape;
             try
             {
-                shape = material.Find(sectionSize);
+                shape = materialFile.Find(sectionSize);
             }
             catch (InvalidValueException)
             {
@@ -305,7 +305,7 @@ internal sealed partial class SDS2ToolsImpl
             // produced by GetShapes.
             var shapeEntries = GetResourcePayload<List<ShapeListEntry>>(shapeListResource, "shape-list");
 
-            MaterialFile material = MaterialFile.Get();
+            MaterialFile materialFile = MaterialFile.Get();
             List<ShapePropertiesData> allProperties = [];
 
             foreach (ShapeListEntry entry in shapeEntries)
@@ -313,7 +313,7 @@ internal sealed partial class SDS2ToolsImpl
                 Shape shape;
                 try
                 {
-                    shape = material.Find(entry.SectionSize);
+                    shape = materialFile.Find(entry.SectionSize);
                 }
                 catch (InvalidValueException)
                 {
@@ -412,8 +412,8 @@ internal sealed partial class SDS2ToolsImpl
         var shapeEntries = new List<ShapeListEntry>();
         var seenShapes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        MaterialFile material = MaterialFile.Get();
-        ShapeList shapes = material.AllShapes();
+        MaterialFile materialFile = MaterialFile.Get();
+        ShapeList shapes = materialFile.AllShapes();
         for (int index = 0; index < shapes.Count; index++)
         {
             Shape shape = shapes[index];
@@ -437,7 +437,7 @@ internal sealed partial class SDS2ToolsImpl
 
         // Round bars come from a separate list and share the same seen-set, so a round bar already
         // listed through AllShapes is not added again.
-        RoundBarShapeList roundBars = material.AllRoundBars();
+        RoundBarShapeList roundBars = materialFile.AllRoundBars();
         for (int index = 0; index < roundBars.Count; index++)
         {
             RoundBarShape roundBar = roundBars[index];

@@ -45,7 +45,7 @@ public class PartToolsTests(McpServerFixture server)
         McpServerFixture.Open(job);
     }
 
-    private async Task<string> Members(params int[] numbers) =>
+    private async Task<string> StoreMembers(params int[] numbers) =>
         (await server.CallJsonAsync("StoreMemberIds", new { memberNumbers = numbers, previewCount = 0 })).GetProperty("resourceUri").GetString()!;
 
     private async Task<string> Uri(string tool, object arguments) =>
@@ -60,7 +60,7 @@ public class PartToolsTests(McpServerFixture server)
     public async Task GetMaterialHandlesFromMembers_lists_each_material_position_in_member_order()
     {
         OpenJob();
-        var result = await server.CallJsonAsync("GetMaterialHandlesFromMembers", new { memberNumbersResource = await Members(2, 99, 1), previewCount = 5 });
+        var result = await server.CallJsonAsync("GetMaterialHandlesFromMembers", new { memberNumbersResource = await StoreMembers(2, 99, 1), previewCount = 5 });
 
         Assert.Equal(3, result.GetProperty("count").GetInt32());
         Assert.Equal("2,0; 1,0; 1,1", Rows(result.GetProperty("previewMaterialHandles"), "MemberNumber", "MaterialIndex"));
@@ -84,7 +84,7 @@ public class PartToolsTests(McpServerFixture server)
     public async Task GetMaterialSchedule_reports_the_positions_the_handle_tool_gave()
     {
         OpenJob();
-        var handles = await Uri("GetMaterialHandlesFromMembers", new { memberNumbersResource = await Members(2, 1), previewCount = 0 });
+        var handles = await Uri("GetMaterialHandlesFromMembers", new { memberNumbersResource = await StoreMembers(2, 1), previewCount = 0 });
         var rows = await server.CallJsonAsync("GetMaterialSchedule", new { materialHandlesResource = handles, columns = new[] { "Material.Piecemark" } });
 
         Assert.Equal("2,0,a1; 1,0,b1; 1,1,p1", Rows(rows, "MemberNumber", "MaterialIndex", "Piecemark"));
@@ -111,7 +111,7 @@ public class PartToolsTests(McpServerFixture server)
     public async Task GetMaterialWeights_totals_the_materials_and_stores_one_row_per_handle()
     {
         OpenJob();
-        var handles = await Uri("GetMaterialHandlesFromMembers", new { memberNumbersResource = await Members(2, 1), previewCount = 0 });
+        var handles = await Uri("GetMaterialHandlesFromMembers", new { memberNumbersResource = await StoreMembers(2, 1), previewCount = 0 });
         var weights = await server.CallJsonAsync("GetMaterialWeights", new { materialHandlesResource = handles });
 
         Assert.Equal(303.5004, weights.GetProperty("totalWeight").GetDouble());
@@ -124,7 +124,7 @@ public class PartToolsTests(McpServerFixture server)
     public async Task GetBoltHandlesFromMembers_lists_each_bolt_position()
     {
         OpenJob();
-        var result = await server.CallJsonAsync("GetBoltHandlesFromMembers", new { memberNumbersResource = await Members(2, 1), previewCount = 2 });
+        var result = await server.CallJsonAsync("GetBoltHandlesFromMembers", new { memberNumbersResource = await StoreMembers(2, 1), previewCount = 2 });
 
         Assert.Equal(3, result.GetProperty("count").GetInt32());
         Assert.Equal("2,0; 1,0", Rows(result.GetProperty("previewBoltHandles"), "MemberNumber", "BoltIndex"));
@@ -135,7 +135,7 @@ public class PartToolsTests(McpServerFixture server)
     {
         OpenJob();
         var rows = await server.CallJsonAsync("GetBoltScheduleFromMembers",
-            new { memberNumbersResource = await Members(1), columns = new[] { "Bolt.Diameter", "Bolt.BoltType" } });
+            new { memberNumbersResource = await StoreMembers(1), columns = new[] { "Bolt.Diameter", "Bolt.BoltType" } });
 
         Assert.Equal("1,0,0.75,A325N; 1,1,0.875,A490X", Rows(rows, "MemberNumber", "BoltIndex", "Diameter", "BoltType"));
     }
@@ -144,7 +144,7 @@ public class PartToolsTests(McpServerFixture server)
     public async Task GetBoltSchedule_reports_the_positions_the_handle_tool_gave()
     {
         OpenJob();
-        var handles = await Uri("GetBoltHandlesFromMembers", new { memberNumbersResource = await Members(2, 1), previewCount = 0 });
+        var handles = await Uri("GetBoltHandlesFromMembers", new { memberNumbersResource = await StoreMembers(2, 1), previewCount = 0 });
         var rows = await server.CallJsonAsync("GetBoltSchedule", new { boltHandlesResource = handles, columns = new[] { "Bolt.BoltType" } });
 
         Assert.Equal("2,0,A307; 1,0,A325N; 1,1,A490X", Rows(rows, "MemberNumber", "BoltIndex", "BoltType"));
@@ -164,7 +164,7 @@ public class PartToolsTests(McpServerFixture server)
     public async Task GetBoltWeights_totals_the_bolts_and_stores_one_row_per_handle()
     {
         OpenJob();
-        var handles = await Uri("GetBoltHandlesFromMembers", new { memberNumbersResource = await Members(2, 1), previewCount = 0 });
+        var handles = await Uri("GetBoltHandlesFromMembers", new { memberNumbersResource = await StoreMembers(2, 1), previewCount = 0 });
         var weights = await server.CallJsonAsync("GetBoltWeights", new { boltHandlesResource = handles });
 
         Assert.Equal(1.35, weights.GetProperty("totalWeight").GetDouble(), 9);
@@ -177,7 +177,7 @@ public class PartToolsTests(McpServerFixture server)
     public async Task GetWeldHandlesFromMembers_lists_each_weld_position()
     {
         OpenJob();
-        var result = await server.CallJsonAsync("GetWeldHandlesFromMembers", new { memberNumbersResource = await Members(1, 2), previewCount = 3 });
+        var result = await server.CallJsonAsync("GetWeldHandlesFromMembers", new { memberNumbersResource = await StoreMembers(1, 2), previewCount = 3 });
 
         Assert.Equal(3, result.GetProperty("count").GetInt32());
         Assert.Equal("1,0; 2,0; 2,1", Rows(result.GetProperty("previewWeldHandles"), "MemberNumber", "WeldIndex"));
@@ -198,7 +198,7 @@ public class PartToolsTests(McpServerFixture server)
     public async Task GetWeldSchedule_reports_the_positions_the_handle_tool_gave()
     {
         OpenJob();
-        var handles = await Uri("GetWeldHandlesFromMembers", new { memberNumbersResource = await Members(2), previewCount = 0 });
+        var handles = await Uri("GetWeldHandlesFromMembers", new { memberNumbersResource = await StoreMembers(2), previewCount = 0 });
         var rows = await server.CallJsonAsync("GetWeldSchedule", new { weldHandlesResource = handles, columns = new[] { "Weld.ArrowSide.WeldSize" } });
 
         Assert.Equal("2,0,0.3125; 2,1,0.1875", Rows(rows, "MemberNumber", "WeldIndex", "ArrowSide.WeldSize"));
@@ -218,7 +218,7 @@ public class PartToolsTests(McpServerFixture server)
     public async Task GetHoleHandlesFromMembers_lists_each_hole_of_each_material()
     {
         OpenJob();
-        var result = await server.CallJsonAsync("GetHoleHandlesFromMembers", new { memberNumbersResource = await Members(1), previewCount = 5 });
+        var result = await server.CallJsonAsync("GetHoleHandlesFromMembers", new { memberNumbersResource = await StoreMembers(1), previewCount = 5 });
 
         Assert.Equal(5, result.GetProperty("count").GetInt32());
         Assert.Equal("1,0,0; 1,0,1; 1,0,2; 1,0,3; 1,1,0", Rows(result.GetProperty("previewHoleHandles"), "MemberNumber", "MaterialIndex", "HoleIndex"));
@@ -239,7 +239,7 @@ public class PartToolsTests(McpServerFixture server)
     public async Task GetHoleScheduleFromHoles_reports_the_positions_the_handle_tool_gave()
     {
         OpenJob();
-        var handles = await Uri("GetHoleHandlesFromMembers", new { memberNumbersResource = await Members(1), previewCount = 0 });
+        var handles = await Uri("GetHoleHandlesFromMembers", new { memberNumbersResource = await StoreMembers(1), previewCount = 0 });
         var rows = await server.CallJsonAsync("GetHoleScheduleFromHoles", new { holeHandleResource = handles, columns = new[] { "Hole.Diameter" } });
 
         Assert.Equal("1,0,0,0.8125; 1,0,1,0.8125; 1,0,2,0.9375; 1,0,3,0.5; 1,1,0,1.0625", Rows(rows, "MemberNumber", "MaterialIndex", "HoleIndex", "Diameter"));
@@ -259,7 +259,7 @@ public class PartToolsTests(McpServerFixture server)
     public async Task GetHoleGroupsFromMembers_lists_each_group_once_per_material()
     {
         OpenJob();
-        var result = await server.CallJsonAsync("GetHoleGroupsFromMembers", new { memberNumbersResource = await Members(1, 2), previewCount = 5 });
+        var result = await server.CallJsonAsync("GetHoleGroupsFromMembers", new { memberNumbersResource = await StoreMembers(1, 2), previewCount = 5 });
 
         Assert.Equal(3, result.GetProperty("count").GetInt32());
         Assert.Equal("1,0,0; 1,0,1; 1,1,0", Rows(result.GetProperty("previewHoleGroupHandles"), "MemberNumber", "MaterialIndex", "HoleGroupIndex"));
@@ -290,7 +290,7 @@ public class PartToolsTests(McpServerFixture server)
     public async Task Part_tools_refuse_a_resource_of_another_kind()
     {
         OpenJob();
-        var members = await Members(1);
+        var members = await StoreMembers(1);
         var bolts = await Uri("GetBoltHandlesFromMembers", new { memberNumbersResource = members, previewCount = 0 });
         var column = new[] { "X.Y" };
         (string Tool, object Args, string Want, string Was)[] calls =
@@ -316,7 +316,7 @@ public class PartToolsTests(McpServerFixture server)
     public async Task Part_tools_on_an_empty_uri_or_an_empty_list()
     {
         OpenJob();
-        var none = await Members();
+        var none = await StoreMembers();
         var noMaterials = await Uri("StoreMaterialHandles", new { materialHandles = Array.Empty<object>(), previewCount = 0 });
 
         // A missing URI is refused, except where the tool text says it means an empty result.

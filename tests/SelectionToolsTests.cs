@@ -170,7 +170,7 @@ public class SelectionToolsTests(McpServerFixture server)
         Assert.Empty(pipe.Host.Selection.Bolts);
     }
 
-    private static void SelectOneOfEach(CadPipeHost host)
+    private static void HoldMixedSelection(CadPipeHost host)
     {
         host.Selection.Members.AddRange(new[] { 1, 2 });
         host.Selection.Materials.Add((2, 1));
@@ -184,7 +184,7 @@ public class SelectionToolsTests(McpServerFixture server)
     {
         OpenJob();
         using var pipe = new Pipe();
-        SelectOneOfEach(pipe.Host);
+        HoldMixedSelection(pipe.Host);
 
         var result = await server.CallJsonAsync("GetCurrentSelection");
 
@@ -201,7 +201,7 @@ public class SelectionToolsTests(McpServerFixture server)
     {
         OpenJob();
         using var pipe = new Pipe();
-        SelectOneOfEach(pipe.Host);
+        HoldMixedSelection(pipe.Host);
 
         var result = await server.CallJsonAsync("GetSelectionSummary");
 
@@ -213,7 +213,7 @@ public class SelectionToolsTests(McpServerFixture server)
     {
         OpenJob();
         using var pipe = new Pipe();
-        SelectOneOfEach(pipe.Host);
+        HoldMixedSelection(pipe.Host);
 
         var result = await server.CallJsonAsync("GetCurrentSelectionResources");
 

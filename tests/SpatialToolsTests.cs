@@ -1,7 +1,7 @@
 using DesignData.SDS2.Model;
 using DesignData.SDS2.Primitives;
 using Xunit;
-using ApiEnd = DesignData.SDS2.Model.MemberEnd;
+using End = DesignData.SDS2.Model.MemberEnd;
 
 namespace sds2_mcp.Tests;
 
@@ -45,8 +45,8 @@ public class SpatialToolsTests(McpServerFixture server)
     private static Member Make(int number, (double X, double Y, double Z) left, (double X, double Y, double Z)? right) => new()
     {
         Handle = new(number),
-        Left = new ApiEnd { Location = new Point3D { X = left.X, Y = left.Y, Z = left.Z } },
-        Right = right is { } r ? new ApiEnd { Location = new Point3D { X = r.X, Y = r.Y, Z = r.Z } } : null,
+        Left = new End { Location = new Point3D { X = left.X, Y = left.Y, Z = left.Z } },
+        Right = right is { } r ? new End { Location = new Point3D { X = r.X, Y = r.Y, Z = r.Z } } : null,
     };
 
     private async Task<int[]> Ids(string tool, object arguments) =>

@@ -39,7 +39,7 @@ public readonly struct Plane3D
         double len = Math.Sqrt(nx * nx + ny * ny + nz * nz);
         // A zero-length normal cannot be normalized, so it is rejected here instead of producing
         // NaN components.
-        if (FloatMath.Feq(len, 0.0, 1e-12)) throw new ArgumentException("Plane normal vector must not be zero or near-zero.");
+        if (FloatMath.Feq(len, 0.0, Geometry.ZeroLengthEpsilon)) throw new ArgumentException("Plane normal vector must not be zero or near-zero.");
         // Normalizing makes SignedDistance a true distance in model units. For example, normal (0,
         // 0, 2) becomes (0, 0, 1).
         nx /= len; ny /= len; nz /= len;
